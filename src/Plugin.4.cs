@@ -15,11 +15,6 @@ using UnityEngine;
 
 namespace SeaShardArsenal
 {
-    [BepInPlugin("calvetro.seashardarsenal", "SeaShardArsenal", "1.11.1")]
-    [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("soloredis.rtdocean", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.HardDependency)]
-    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         // ---- Seaneck thrall -------------------------------------------
