@@ -440,6 +440,7 @@ namespace SeaShardArsenal
             Harmony.CreateAndPatchAll(typeof(SpinEitrPatch), Guid);
             Harmony.CreateAndPatchAll(typeof(NeckHits), Guid);
             Harmony.CreateAndPatchAll(typeof(ShieldBlockPatch), Guid);
+            Harmony.CreateAndPatchAll(typeof(NeckCallPatch), Guid);
             PatchPovTier(new Harmony("calvetro.seashardarsenal.povtier"));
             RegisterBelt();
             AddSphereTranslations();

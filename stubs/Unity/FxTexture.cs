@@ -1,0 +1,169 @@
+// Stand-in for Unity's textures, camera, sprites and colour strings (plain: pixels kept in memory). Not Unity's code.
+using System;
+using System.Globalization;
+using StbImageSharp;
+
+namespace UnityEngine;
+
+public enum TextureFormat { RGB24 = 3, RGBA32, ARGB32 }
+public enum FilterMode { Point, Bilinear, Trilinear }
+public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum CameraClearFlags { Skybox = 1, SolidColor, Depth, Nothing }
+
+public class Texture : Object
+{
+    // rows bottom-up, as Unity numbers them
+    internal Color[] pixels = new Color[0];
+
+    public int width { get; private set; }
+    public int height { get; private set; }
+    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    public TextureWrapMode wrapMode { get; set; }
+
+    internal void Allocate(int w, int h)
+    {
+        width = w; height = h;
+        pixels = new Color[w * h];
+    }
+}
+
+public sealed class Texture2D : Texture
+{
+    public Texture2D(int width, int height) => Allocate(width, height);
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Allocate(width, height);
+
+    private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(v, 0, n - 1) : (v % n + n) % n;
+
+    public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
+
+    public void SetPixel(int x, int y, Color color)
+    {
+        if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
+    }
+
+    public Color[] GetPixels() => (Color[])pixels.Clone();
+    public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Mathf.Min(colors.Length, pixels.Length));
+
+    public Color GetPixelBilinear(float u, float v)
+    {
+        float x = u * width - 0.5f, y = v * height - 0.5f;
+        int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
+        float fx = x - x0, fy = y - y0;
+        return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx),
+            Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
+    }
+
+    public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+
+    // copies from RenderTexture.active
+    public void ReadPixels(Rect source, int destX, int destY)
+    {
+        var from = RenderTexture.active;
+        if (from == null) return;
+        int sx = (int)source.x, sy = (int)source.y;
+        for (int j = 0; j < (int)source.height; j++)
+        for (int i = 0; i < (int)source.width; i++)
+        {
+            int x = sx + i, y = sy + j;
+            if (x >= 0 && y >= 0 && x < from.width && y < from.height)
+                SetPixel(destX + i, destY + j, from.pixels[y * from.width + x]);
+        }
+    }
+}
+
+public sealed class RenderTexture : Texture
+{
+    public static RenderTexture active { get; set; }
+
+    public RenderTexture(int width, int height, int depth) => Allocate(width, height);
+
+    public void Release() { }
+}
+
+// draws nothing but its clear colour
+public sealed class Camera : Behaviour
+{
+    [field: SerializeField] public RenderTexture targetTexture { get; set; }
+    [field: SerializeField] public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+    [field: SerializeField] public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+    [field: SerializeField] public bool orthographic { get; set; }
+    [field: SerializeField] public float orthographicSize { get; set; } = 5f;
+    [field: SerializeField] public float fieldOfView { get; set; } = 60f;
+    [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
+    [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
+    [field: SerializeField] public int cullingMask { get; set; } = -1;
+
+    public void Render()
+    {
+        var target = targetTexture;
+        if (target != null && clearFlags is CameraClearFlags.Skybox or CameraClearFlags.SolidColor)
+            Array.Fill(target.pixels, backgroundColor);
+    }
+}
+
+public sealed class Sprite : Object
+{
+    public Texture2D texture { get; private set; }
+    public Rect rect { get; private set; }
+    public Vector2 pivot { get; private set; }
+
+    // pivot comes in as a share of the rect; Unity keeps it in pixels
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+        new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
+}
+
+public static class ImageConversion
+{
+    // decoding is StbImageSharp's; its rows run top-down
+    public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
+    {
+        ImageResult image;
+        try { image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
+        catch { return false; }
+        if (image == null) return false;
+        int w = image.Width, h = image.Height;
+        tex.Allocate(w, h);
+        for (int y = 0; y < h; y++)
+        for (int x = 0; x < w; x++)
+        {
+            int i = ((h - 1 - y) * w + x) * 4;
+            var d = image.Data;
+            tex.pixels[y * w + x] = new Color(d[i] / 255f, d[i + 1] / 255f, d[i + 2] / 255f, d[i + 3] / 255f);
+        }
+        return true;
+    }
+}
+
+public static class ColorUtility
+{
+    public static bool TryParseHtmlString(string htmlString, out Color color)
+    {
+        color = default;
+        string s = (htmlString ?? "").Trim().ToLowerInvariant();
+        s = s switch
+        {
+            "red" => "#ff0000", "green" => "#008000", "blue" => "#0000ff", "white" => "#ffffff",
+            "black" => "#000000", "yellow" => "#ffff00", "cyan" => "#00ffff", "magenta" => "#ff00ff",
+            "grey" or "gray" => "#808080", "orange" => "#ffa500", _ => s,
+        };
+        if (s.Length < 2 || s[0] != '#') return false;
+        string hex = s.Substring(1);
+        if (hex.Length is 3 or 4)
+        {
+            string longer = "";
+            foreach (char c in hex) longer += new string(c, 2);
+            hex = longer;
+        }
+        if (hex.Length == 6) hex += "ff";
+        if (hex.Length != 8 || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
+            return false;
+        color = new Color((v >> 24) / 255f, (v >> 16 & 255) / 255f, (v >> 8 & 255) / 255f, (v & 255) / 255f);
+        return true;
+    }
+
+    public static string ToHtmlStringRGBA(Color color)
+    {
+        static int B(float f) => Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
+        return $"{B(color.r):X2}{B(color.g):X2}{B(color.b):X2}{B(color.a):X2}";
+    }
+}

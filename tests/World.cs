@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Example;
+using SeaShardArsenal;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // Starts the plug-in the way the example does, in a config folder of its own.
+    internal static class World
+    {
+        public static string Boot(Action<string> before = null)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "seashard-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            before?.Invoke(dir);
+            Host.Boot(dir);
+            return dir;
+        }
+
+        public static string ConfigFile(string dir) => Path.Combine(dir, Plugin.Guid + ".cfg");
+
+        // What the plug-in and the game print while the action runs.
+        public static string Log(Action action)
+        {
+            var before = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { action(); }
+            finally { Console.SetOut(before); }
+            return text.ToString();
+        }
+
+        // The plug-in's own private members, for the rules its jobs rest on.
+        public static object Call(string method, params object[] args) =>
+            typeof(Plugin).GetMethod(method, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Plugin.Instance, args);
+
+        public static T Get<T>(object target, string field) =>
+            (T)(target as Type ?? target.GetType()).GetField(field, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(target is Type ? null : target);
+    }
+}
