@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Example;
 using SeaShardArsenal;
@@ -33,6 +35,11 @@ namespace Tests
             finally { Console.SetOut(before); }
             return text.ToString();
         }
+
+        // Live objects of that name in the world (effects spawned, previews played).
+        public static List<UnityEngine.GameObject> Live(string name) =>
+            ((HashSet<UnityEngine.GameObject>)typeof(UnityEngine.EngineLoop).GetField("s_objects", BindingFlags.Static | BindingFlags.NonPublic)
+                .GetValue(null)).Where(g => g.name == name).ToList();
 
         // The plug-in's own private members, for the rules its jobs rest on.
         public static object Call(string method, params object[] args) =>
