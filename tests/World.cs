@@ -36,10 +36,10 @@ namespace Tests
             return text.ToString();
         }
 
-        // Live objects of that name in the world (effects spawned, previews played).
-        public static List<UnityEngine.GameObject> Live(string name) =>
+        // Live objects in the world whose name starts so (spawned effects, previews); templates sit under inactive holders.
+        public static List<UnityEngine.GameObject> Live(string prefix) =>
             ((HashSet<UnityEngine.GameObject>)typeof(UnityEngine.EngineLoop).GetField("s_objects", BindingFlags.Static | BindingFlags.NonPublic)
-                .GetValue(null)).Where(g => g.name == name).ToList();
+                .GetValue(null)).Where(g => g && g.activeInHierarchy && g.name.StartsWith(prefix)).ToList();
 
         // The plug-in's own private members, for the rules its jobs rest on.
         public static object Call(string method, params object[] args) =>
