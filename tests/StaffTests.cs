@@ -73,6 +73,8 @@ namespace Tests
             var near = Host.Spawn("Greydwarf", new Vector3(0f, 31f, -1.5f));
             var fish = Host.Spawn("CatFish_RtD", new Vector3(0f, 31f, 14f));
             player.SetLookDir(new Vector3(0f, 31f, 10f) - player.GetEyePoint());
+            var spin = player.GetCurrentWeapon().m_shared.m_secondaryAttack;
+            Assert.Equal(("sfx_watercastAOE_RtD_new", "sfx_watercastImpact_RtD_new"), (Names(spin.m_startEffect), Names(spin.m_triggerEffect)));
             Assert.NotNull(player.GetCurrentWeapon().m_dropPrefab.transform.Find("attach/default/SeaShardArsenal_trail").GetComponent<MeleeWeaponTrail>());
 
             Assert.True(player.StartAttack(null, true));

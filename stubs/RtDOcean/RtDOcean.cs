@@ -67,7 +67,7 @@ namespace RtDOcean
             (s.m_damages, s.m_blockPower, s.m_timedBlockBonus, s.m_deflectionForce) = (new HitData.DamageTypes { m_pierce = 100f, m_poison = 30f }, 40f, 2f, 20f);
 
             var staff = Item(h, "SeaShardStaff_RtD", Kind.TwoHandedWeapon, Atk(orb, 35f, 5f, 30f, null, Fx(whoosh)),
-                Atk(null, 60f, 20f, 0f, aura, Fx(whoosh), Fx(impact)));
+                Atk(null, 60f, 20f, 0f, aura));
             Model<MeshRenderer>(Go("attach", staff.gameObject), "default", Mat("SeaShardStaff_mat"));
             s = staff.m_itemData.m_shared;
             (s.m_damages, s.m_skillType, s.m_blockPower, s.m_timedBlockBonus, s.m_deflectionForce) =

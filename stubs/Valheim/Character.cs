@@ -65,7 +65,7 @@ public class Character : MonoBehaviour
     public bool IsStaggering() => Time.time < m_staggerUntil;
     public void Stagger(Vector3 forceDirection) => m_staggerUntil = Time.time + 1f;
 
-    // The game's hit, plainly: block, resistances, health and death, push, stagger, status, then the statuses hear of it.
+    // The game's hit, plainly: block, resistances, health and death, push, stagger, the statuses hear of it, status.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -89,9 +89,10 @@ public class Character : MonoBehaviour
             transform.position += push.normalized * (hit.m_pushForce * 0.05f);
         }
         if (hit.m_staggerMultiplier > 0f && damage * hit.m_staggerMultiplier >= m_health * 0.4f) Stagger(hit.m_dir);
+        // The statuses already on hear of the hit; one the hit brings does not.
+        m_seman.OnDamaged(hit, attacker);
         if (hit.m_statusEffectHash != 0)
             m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, hit.m_skillLevel)?.SetAttacker(attacker);
-        m_seman.OnDamaged(hit, attacker);
     }
 }
 
