@@ -12,6 +12,18 @@ namespace Tests
 
         static Character Foe(float x, float z) => Host.Spawn("Greydwarf", new Vector3(x, 31f, z));
 
+        // The staff takes both hands: it goes to the bag for the shield. The long frame ends any earlier cooldown.
+        static Player ShieldUp()
+        {
+            World.Boot();
+            Host.RunFrames(1, 6f);
+            var p = Host.Player;
+            p.UnequipItem(p.GetCurrentWeapon());
+            Host.Equip("SeaScaleShield_RtD");
+            p.SetBlocking(true);
+            return p;
+        }
+
         static void Strike(Character by, bool ranged = false)
         {
             var hit = new HitData { m_blockable = true, m_ranged = ranged };
@@ -23,13 +35,7 @@ namespace Tests
         [Fact]
         public void ShieldParryWaveHitsAroundAndABlockedMeleeHitSplashesTheAttacker()
         {
-            // The staff takes both hands: it goes to the bag for the shield. The long frame ends any earlier cooldown.
-            World.Boot();
-            Host.RunFrames(1, 6f);
-            var p = Host.Player;
-            p.UnequipItem(p.GetCurrentWeapon());
-            Host.Equip("SeaScaleShield_RtD");
-            p.SetBlocking(true);
+            ShieldUp();
             var s = Shared("SeaScaleShield_RtD");
             Assert.Equal((152f, 1.73f, 58f, -0.05f), (s.m_blockPower, s.m_timedBlockBonus, s.m_deflectionForce, s.m_movementModifier));
             Character near = Foe(2f, 0f), attacker = Foe(0f, 4f);
@@ -47,12 +53,7 @@ namespace Tests
         [Fact]
         public void ParryWaveWaitsFiveSecondsForTheLocalPlayerAndTheSplashOnceASecondForNearMeleeHits()
         {
-            World.Boot();
-            Host.RunFrames(1, 6f);
-            var p = Host.Player;
-            p.UnequipItem(p.GetCurrentWeapon());
-            Host.Equip("SeaScaleShield_RtD");
-            p.SetBlocking(true);
+            var p = ShieldUp();
             Character a = Foe(0f, 4f), far = Foe(0f, 6f), b = Foe(-4f, 0f);
             Assert.False(Plugin.Instance.ReleaseParryWave(a));
             Strike(far);

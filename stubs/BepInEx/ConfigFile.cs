@@ -152,18 +152,15 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -179,8 +176,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public abstract class ConfigEntryBase
@@ -290,8 +285,6 @@ namespace BepInEx.Configuration
 
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
-        public static readonly KeyboardShortcut Empty = default;
-
         readonly KeyCode[] _modifiers;
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)

@@ -3,7 +3,6 @@ using System;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using UnityEngine;
 
 namespace Jotunn
 {
@@ -32,40 +31,24 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly, AllowMultiple = false)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceVersion) { }
     }
 }
 
+// Empty: only so the plug-in's usings of these namespaces resolve.
 namespace Jotunn.Configs
 {
-    public class ItemConfig
-    {
-        public string Name { get; set; }
-    }
+    public class ItemConfig { }
 }
 
 namespace Jotunn.Extensions
 {
-    public static class GameObjectExtensions
-    {
-        public static T GetOrAddComponent<T>(this GameObject gameObject) where T : Component
-        {
-            T component = gameObject.GetComponent<T>();
-            return component != null ? component : gameObject.AddComponent<T>();
-        }
-    }
+    public static class GameObjectExtensions { }
 }

@@ -78,8 +78,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomItem GetItem(string itemName) => Items.FirstOrDefault(i => i.ItemPrefab.name == itemName);
-
         internal static void Reset()
         {
             Instance = new ItemManager();
@@ -121,11 +119,9 @@ namespace Jotunn.Entities
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             ItemPrefab = itemPrefab;
-            ItemDrop = itemPrefab.GetComponent<ItemDrop>();
         }
 
         public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop { get; }
     }
 
     public class CustomLocalization

@@ -10,7 +10,6 @@ namespace UnityEngine
     public partial class Object
     {
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true, null, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Clone(original, parent, worldPositionStays, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -67,21 +66,11 @@ namespace UnityEngine
             return g;
         }
 
+        // assets cloned are status effects (made with a parameterless constructor)
         static Object CloneAsset(Object o)
         {
-            Type t = o.GetType();
-            Object n;
-            if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
-            {
-                n = (Object)Activator.CreateInstance(t, true);
-                CopyFields(o, n, null, 0);
-            }
-            else
-            {
-                n = (Object)o.MemberwiseClone();
-                n.m_id = ++s_nextId;
-                EngineLoop.Track(n);
-            }
+            var n = (Object)Activator.CreateInstance(o.GetType(), true);
+            CopyFields(o, n, null, 0);
             n.name = o.name + "(Clone)";
             return n;
         }

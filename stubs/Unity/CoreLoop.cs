@@ -23,9 +23,6 @@ namespace UnityEngine
         static readonly List<WeakReference<Object>> s_assets = new List<WeakReference<Object>>();
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
 
-        // Exceptions thrown by messages (logged and swallowed, as Unity does); cleared by Reset.
-        public static readonly List<Exception> Errors = new List<Exception>();
-
         internal static void Track(Object o)
         {
             if (s_assets.Count % 4096 == 4095) s_assets.RemoveAll(w => !w.TryGetTarget(out _));
@@ -66,7 +63,6 @@ namespace UnityEngine
             s_live.Clear();
             s_pending.Clear();
             s_keys.Clear();
-            Errors.Clear();
         }
 
         // Calls a message (a method without parameters of that name, private or not, on the type or a base).
@@ -81,9 +77,9 @@ namespace UnityEngine
             }
             if (m == null) return;
             try { m.Invoke(target, null); }
+            // logged and swallowed, as Unity does
             catch (TargetInvocationException e)
             {
-                Errors.Add(e.InnerException);
                 Console.Error.WriteLine($"{e.InnerException} (in {type.Name}.{message} of {target.name})");
             }
         }
@@ -95,17 +91,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => EngineLoop.s_keys.Contains(key);
     }
 
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9, KeypadEnter = 271,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0 = 323, Mouse1, Mouse2
-    }
+    public enum KeyCode { F10 = 291 }
 
     public static class Random
     {
@@ -127,11 +113,7 @@ namespace UnityEngine
             n.CopyTo(s_names, 0);
         }
 
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -140,11 +122,5 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-    }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 }

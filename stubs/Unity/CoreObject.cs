@@ -5,11 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -35,7 +31,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
 
         static bool IsNull(Object o) => o is null || o.m_dead;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
@@ -90,11 +85,18 @@ namespace UnityEngine
         internal virtual bool IsEnabled => true;
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.m_parent)
+            {
+                if (!t.gameObject.activeInHierarchy) continue;
+                T c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
 
         // Awake once, then OnEnable, when the component is active in the hierarchy.
         internal void Wake()
@@ -137,7 +139,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => m_on;
         internal override bool IsEnabled => m_enabled;
     }
 
@@ -161,7 +162,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => !m_dead && m_active && (transform.m_parent == null || transform.m_parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -248,17 +248,6 @@ namespace UnityEngine
         {
             T[] r = GetComponentsInChildren<T>(includeInactive);
             return r.Length > 0 ? r[0] : default;
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (Transform t = transform; t != null; t = t.m_parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
         }
     }
 }

@@ -11,16 +11,14 @@ namespace UnityEngine
         Vector3 m_lp, m_ls = Vector3.one;
         Quaternion m_lr = Quaternion.identity;
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public Transform root => m_parent is null ? this : m_parent.root;
         public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public Vector3 localPosition { get => m_lp; set => m_lp = value; }
         public Quaternion localRotation { get => m_lr; set => m_lr = value; }
         public Vector3 localScale { get => m_ls; set => m_ls = value; }
-        public Vector3 localEulerAngles { get => m_lr.eulerAngles; set => m_lr = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -34,11 +32,8 @@ namespace UnityEngine
             set => m_lr = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent is null ? m_ls : Vector3.Scale(m_parent.lossyScale, m_ls);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -58,12 +53,8 @@ namespace UnityEngine
             return Div(Quaternion.Inverse(m_lr) * (p - m_lp), m_ls);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         static Vector3 Div(Vector3 a, Vector3 b) =>
             new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {

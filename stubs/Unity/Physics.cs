@@ -8,21 +8,19 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         public abstract Bounds bounds { get; }
-        internal abstract bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 n);
+        internal abstract bool Hit(Vector3 o, Vector3 d, out float t);
 
         internal Vector3 Scale => transform.lossyScale;
         internal static float Abs(float f) => Mathf.Abs(f);
 
         // Ray (unit direction) against a sphere; no hit from inside.
-        internal static bool HitSphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t, out Vector3 n)
+        internal static bool HitSphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t)
         {
             t = 0f;
-            n = default;
             Vector3 m = o - c;
             float b = Vector3.Dot(m, d), k = m.sqrMagnitude - r * r, disc = b * b - k;
             if (k <= 0f || b > 0f || disc < 0f) return false;
             t = -b - Mathf.Sqrt(disc);
-            n = (o + d * t - c).normalized;
             return true;
         }
     }
@@ -38,14 +36,13 @@ namespace UnityEngine
         }
 
         // Slab test against the axis-aligned box.
-        internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 n)
+        internal override bool Hit(Vector3 o, Vector3 d, out float t)
         {
             Bounds b = bounds;
             float[] lo = { b.min.x, b.min.y, b.min.z }, hi = { b.max.x, b.max.y, b.max.z }, po = { o.x, o.y, o.z }, pd = { d.x, d.y, d.z };
-            float near = float.NegativeInfinity, far = float.PositiveInfinity, side = 0f;
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
             int axis = -1;
             t = 0f;
-            n = default;
             for (int i = 0; i < 3; i++)
             {
                 if (Abs(pd[i]) < 1e-9f)
@@ -53,15 +50,14 @@ namespace UnityEngine
                     if (po[i] < lo[i] || po[i] > hi[i]) return false;
                     continue;
                 }
-                float t1 = (lo[i] - po[i]) / pd[i], t2 = (hi[i] - po[i]) / pd[i], s = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); s = 1f; }
-                if (t1 > near) { near = t1; axis = i; side = s; }
+                float t1 = (lo[i] - po[i]) / pd[i], t2 = (hi[i] - po[i]) / pd[i];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > near) { near = t1; axis = i; }
                 if (t2 < far) far = t2;
                 if (near > far) return false;
             }
             if (axis < 0 || near < 0f) return false;
             t = near;
-            n = axis == 0 ? new Vector3(side, 0f, 0f) : axis == 1 ? new Vector3(0f, side, 0f) : new Vector3(0f, 0f, side);
             return true;
         }
     }
@@ -73,8 +69,8 @@ namespace UnityEngine
 
         float WorldRadius { get { Vector3 s = Scale; return radius * Mathf.Max(Abs(s.x), Abs(s.y), Abs(s.z)); } }
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-        internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 n) =>
-            HitSphere(o, d, transform.TransformPoint(center), WorldRadius, out t, out n);
+        internal override bool Hit(Vector3 o, Vector3 d, out float t) =>
+            HitSphere(o, d, transform.TransformPoint(center), WorldRadius, out t);
     }
 
     // Always upright: a segment along world up, swept by the radius.
@@ -97,21 +93,20 @@ namespace UnityEngine
             get { Shape(out Vector3 c, out float r, out float half); return new Bounds(c, new Vector3(2f * r, 2f * (half + r), 2f * r)); }
         }
 
-        internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 n)
+        internal override bool Hit(Vector3 o, Vector3 d, out float t)
         {
             Shape(out Vector3 c, out float r, out float half);
             t = float.PositiveInfinity;
-            n = default;
             Vector3 near = new Vector3(c.x, Mathf.Clamp(o.y, c.y - half, c.y + half), c.z);
             if ((o - near).sqrMagnitude <= r * r) return false;
             float ox = o.x - c.x, oz = o.z - c.z, a = d.x * d.x + d.z * d.z, b = ox * d.x + oz * d.z, disc = b * b - a * (ox * ox + oz * oz - r * r);
             if (a > 1e-12f && disc >= 0f)
             {
                 float tb = (-b - Mathf.Sqrt(disc)) / a, y = o.y + d.y * tb;
-                if (tb >= 0f && y >= c.y - half && y <= c.y + half) { t = tb; n = new Vector3(ox + d.x * tb, 0f, oz + d.z * tb).normalized; }
+                if (tb >= 0f && y >= c.y - half && y <= c.y + half) t = tb;
             }
             foreach (float end in new[] { -half, half })
-                if (HitSphere(o, d, c + Vector3.up * end, r, out float ts, out Vector3 ns) && ts < t) { t = ts; n = ns; }
+                if (HitSphere(o, d, c + Vector3.up * end, r, out float ts) && ts < t) t = ts;
             return t < float.PositiveInfinity;
         }
     }
@@ -119,20 +114,18 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass = 1f;
-        public Vector3 velocity;
     }
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider?.transform;
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
+        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -158,8 +151,8 @@ namespace UnityEngine
                 if (c is not Collider col || col.m_dead || !col.enabled || (col.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
                 GameObject g = col.gameObject;
                 if ((layerMask & (1 << g.layer)) == 0 || !g.activeInHierarchy) continue;
-                if (col.Hit(origin, d, out float t, out Vector3 n) && t <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = col });
+                if (col.Hit(origin, d, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + d * t, distance = t, collider = col });
             }
             return hits;
         }

@@ -43,12 +43,9 @@ public class Attack
         var hit = new HitData
         {
             m_damage = shared.m_damages,
-            m_skill = shared.m_skillType,
             m_skillLevel = character.GetSkillLevel(shared.m_skillType),
             m_pushForce = shared.m_attackForce,
-            m_hitType = player != null ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
             m_blockable = shared.m_blockable,
-            m_dodgeable = shared.m_dodgeable,
             m_ranged = m_attackProjectile != null
         };
         if (shared.m_attackStatusEffect != null && Random.value <= shared.m_attackStatusEffectChance)
@@ -190,7 +187,6 @@ public class Aoe : MonoBehaviour
     public EffectList m_initiateEffect = new EffectList();
 
     Character m_owner;
-    HitData m_hitData;
     ItemDrop.ItemData m_item;
     float m_age, m_hitTimer;
     bool m_initiated;
@@ -200,7 +196,6 @@ public class Aoe : MonoBehaviour
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
-        m_hitData = hitData;
         m_item = item;
     }
 
@@ -250,11 +245,9 @@ public class Aoe : MonoBehaviour
             {
                 m_damage = m_damage,
                 m_pushForce = m_attackForce,
-                m_skill = m_skill,
                 m_skillLevel = m_owner != null ? m_owner.GetSkillLevel(m_skill) : 0f,
                 m_point = c.GetCenterPoint(),
-                m_dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.up,
-                m_hitType = m_owner is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit
+                m_dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.up
             };
             if (m_item != null) hit.m_damage.Add(m_damagePerLevel, m_item.m_quality - 1);
             string se = c.IsBoss() && !string.IsNullOrEmpty(m_statusEffectIfBoss) ? m_statusEffectIfBoss

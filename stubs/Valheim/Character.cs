@@ -5,11 +5,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction
-    {
-        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
-        MistlandsMonsters, Dverger, PlayerSpawned
-    }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Demon, MountainMonsters, SeaMonsters, PlainsMonsters }
 
     static readonly List<Character> s_characters = new List<Character>();
 
@@ -56,8 +52,6 @@ public class Character : MonoBehaviour
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public SEMan GetSEMan() => m_seman;
     public float GetHealth() => m_currentHealth;
-    public float GetMaxHealth() => m_health;
-    public void SetHealth(float health) => m_currentHealth = Mathf.Min(health, m_health);
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Vector3 GetCenterPoint() => (transform.position + GetEyePoint()) * 0.5f;
     public virtual float GetSkillLevel(Skills.SkillType skill) => 0f;
@@ -139,8 +133,6 @@ public class Humanoid : Character
     }
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? GetCurrentWeapon();
 
     // Stand-in for the block input: the timer counts from 0 while held, -1 when not.
@@ -214,7 +206,7 @@ public class Player : Humanoid
         if (GameCamera.instance != null) GameCamera.instance.Follow();
     }
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
+    public void Message(MessageHud.MessageType type, string msg) =>
         System.Console.WriteLine($"[{type}] {Localization.instance.Localize(msg)}");
 }
 
@@ -232,11 +224,7 @@ public class BaseAI : MonoBehaviour
 
 public static class Skills
 {
-    public enum SkillType
-    {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes,
-        WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Ride = 110, All = 999
-    }
+    public enum SkillType { None, Swords, ElementalMagic, BloodMagic }
 }
 
 public class Heightmap
@@ -271,7 +259,6 @@ public class Tameable : MonoBehaviour
     public bool m_commandable;
     public float m_unsummonDistance;
     public EffectList m_unSummonEffect = new EffectList();
-    GameObject m_follow;
 
     void Awake()
     {
@@ -289,10 +276,7 @@ public class Tameable : MonoBehaviour
     {
         Character character = GetComponent<Character>();
         if (character != null) character.SetTamed(true);
-        m_follow = user != null ? user.gameObject : null;
     }
-
-    public GameObject GetFollowTarget() => m_follow;
 }
 
 public class CharacterDrop : MonoBehaviour

@@ -4,16 +4,9 @@ using UnityEngine;
 
 public class HitData
 {
-    [System.Flags]
-    public enum DamageType
-    {
-        Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128,
-        Poison = 256, Spirit = 512
-    }
-
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, Self }
+    public enum HitType { EnemyHit, PlayerHit }
 
     [System.Serializable]
     public struct DamageTypes
@@ -57,14 +50,6 @@ public class HitData
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-
-        public DamageModifier GetModifier(DamageType type) => type switch
-        {
-            DamageType.Blunt => m_blunt, DamageType.Slash => m_slash, DamageType.Pierce => m_pierce, DamageType.Chop => m_chop,
-            DamageType.Pickaxe => m_pickaxe, DamageType.Fire => m_fire, DamageType.Frost => m_frost,
-            DamageType.Lightning => m_lightning, DamageType.Poison => m_poison, DamageType.Spirit => m_spirit,
-            _ => DamageModifier.Normal
-        };
     }
 
     public DamageTypes m_damage;
@@ -92,18 +77,13 @@ public class ItemDrop : MonoBehaviour
     [System.Serializable]
     public class ItemData
     {
-        public enum ItemType
-        {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Torso, Ammo, Legs, Trophy, TwoHandedWeapon,
-            Torch, Misc, Shoulder, Utility, Tool
-        }
+        public enum ItemType { None, OneHandedWeapon, Shield, TwoHandedWeapon, Misc, Shoulder, Utility }
 
-        public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, Atgeir, TwoHandedAxe, Staves, MagicItem }
+        public enum AnimationState { OneHanded }
 
         public SharedData m_shared = new SharedData();
         [System.NonSerialized] public GameObject m_dropPrefab;
         public int m_quality = 1;
-        public int m_stack = 1;
 
         public ItemData Clone() => (ItemData)MemberwiseClone();
 

@@ -165,10 +165,8 @@ internal static class Kit
         main.startLifetime = new ParticleSystem.MinMaxCurve(life * 0.7f, life);
         main.startSize = new ParticleSystem.MinMaxCurve(size * 0.8f, size * 1.2f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(speed * 0.5f, speed);
-        main.simulationSpace = ParticleSystemSimulationSpace.World;
         main.maxParticles = Mathf.CeilToInt(rate * life) + burst + 4;
         var emission = ps.emission;
-        emission.enabled = true;
         emission.rateOverTime = rate;
         emission.SetBursts(burst > 0 ? new[] { new ParticleSystem.Burst(0f, (short)burst) } : new ParticleSystem.Burst[0]);
         var shape = ps.shape;
@@ -217,13 +215,13 @@ internal static class Kit
 
     internal static EffectList Fx(params GameObject[] prefabs) => new EffectList
     {
-        m_effectPrefabs = prefabs.Select(p => new EffectList.EffectData { m_prefab = p, m_enabled = true, m_variant = -1 }).ToArray()
+        m_effectPrefabs = prefabs.Select(p => new EffectList.EffectData { m_prefab = p, m_enabled = true }).ToArray()
     };
 
-    internal static Attack Atk(GameObject projectile, float eitr, float stamina, float velocity = 0f, GameObject spawn = null, EffectList start = null, EffectList trigger = null) => new Attack
+    internal static Attack Atk(GameObject projectile, float eitr, float stamina, float velocity = 0f, GameObject spawn = null, EffectList start = null) => new Attack
     {
         m_attackProjectile = projectile, m_attackEitr = eitr, m_attackStamina = stamina, m_projectileVel = velocity,
-        m_spawnOnTrigger = spawn, m_startEffect = start ?? Fx(), m_triggerEffect = trigger ?? Fx()
+        m_spawnOnTrigger = spawn, m_startEffect = start ?? Fx(), m_triggerEffect = Fx()
     };
 
     internal static ItemDrop Item(GameObject holder, string name, ItemDrop.ItemData.ItemType type, Attack attack = null, Attack secondary = null)

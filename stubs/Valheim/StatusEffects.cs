@@ -88,15 +88,6 @@ public class SEMan
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
-    public void RemoveStatusEffect(int nameHash)
-    {
-        StatusEffect se = GetStatusEffect(nameHash);
-        if (se == null) return;
-        se.Stop();
-        m_statusEffects.Remove(se);
-    }
 
     public void Update(float dt)
     {

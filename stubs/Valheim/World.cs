@@ -31,7 +31,7 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
 }
 
-public enum LiquidType { Water, Tar }
+public enum LiquidType { Water }
 
 public class Floating : MonoBehaviour
 {
