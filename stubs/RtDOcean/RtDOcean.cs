@@ -68,7 +68,9 @@ namespace RtDOcean
 
             var staff = Item(h, "SeaShardStaff_RtD", Kind.TwoHandedWeapon, Atk(orb, 35f, 5f, 30f, null, Fx(whoosh)),
                 Atk(null, 60f, 20f, 0f, aura));
-            Model<MeshRenderer>(Go("attach", staff.gameObject), "default", Mat("SeaShardStaff_mat"));
+            var staffMat = Mat("SeaShardStaff_mat");
+            staffMat.SetTexture("_MainTex", Tex("SeaShardStaff_d"));
+            Model<MeshRenderer>(Go("attach", staff.gameObject), "default", staffMat);
             s = staff.m_itemData.m_shared;
             (s.m_damages, s.m_skillType, s.m_blockPower, s.m_timedBlockBonus, s.m_deflectionForce) =
                 (new HitData.DamageTypes { m_frost = 60f, m_pierce = 20f }, Skills.SkillType.ElementalMagic, 40f, 1.5f, 10f);

@@ -3,17 +3,17 @@ using System;
 
 namespace UnityEngine;
 
-public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-public enum ParticleSystemSimulationSpace { Local, World, Custom }
-public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Mesh, Circle, CircleEdge, Donut, Rectangle }
-public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+public enum ParticleSystemStopAction { None }
+public enum ParticleSystemScalingMode { Hierarchy, Local }
+public enum ParticleSystemSimulationSpace { Local, World }
+public enum ParticleSystemShapeType { Sphere, Cone, Circle, CircleEdge }
+public enum ParticleSystemGradientMode { Color, Gradient, TwoColors }
+public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
+public enum ParticleSystemRenderMode { Billboard }
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, Center, SizeX, Rotation, Velocity }
-public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
+public enum ParticleSystemVertexStream { Position, Normal, Color, UV }
+public enum ParticleSystemRenderSpace { View }
+public enum ParticleSystemSortMode { None }
 
 // every module value of one system; a [Serializable] class so Instantiate gives copies their own
 [Serializable]
@@ -51,7 +51,7 @@ internal sealed class ParticleState
 public sealed class ParticleSystem : Component
 {
     [SerializeField] private ParticleState _s = new ParticleState();
-    private bool _playing, _emitting;
+    private bool _playing;
 
     public MainModule main => new MainModule(_s);
     public EmissionModule emission => new EmissionModule(_s);
@@ -69,28 +69,25 @@ public sealed class ParticleSystem : Component
     public RotationBySpeedModule rotationBySpeed => new RotationBySpeedModule(_s);
 
     public bool isPlaying => _playing;
-    public bool isEmitting => _emitting;
 
     // playOnAwake: plays whenever the object becomes active
     private void OnEnable() { if (_s.playOnAwake) Play(false); }
-    private void OnDisable() => _playing = _emitting = false;
+    private void OnDisable() => _playing = false;
 
     private ParticleSystem[] Systems(bool withChildren) =>
         withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
-    public void Play(bool withChildren = true)
+    public void Play(bool withChildren)
     {
         foreach (var p in Systems(withChildren))
-            if (p.gameObject.activeInHierarchy) p._playing = p._emitting = true;
+            if (p.gameObject.activeInHierarchy) p._playing = true;
     }
 
     // nothing is simulated, so no particle outlives the stop
-    public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+    public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
     {
-        foreach (var p in Systems(withChildren)) p._playing = p._emitting = false;
+        foreach (var p in Systems(withChildren)) p._playing = false;
     }
-
-    public void Clear(bool withChildren = true) { }
 
     [Serializable]
     public struct MinMaxCurve
@@ -108,8 +105,6 @@ public sealed class ParticleSystem : Component
         {
             mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve;
         }
-
-        public float constant { get => constantMax; set => constantMax = value; }
 
         // the modules' *Multiplier: the constant (both ends scale together) or the curve's multiplier
         internal float multiplier
@@ -142,7 +137,7 @@ public sealed class ParticleSystem : Component
             mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient;
         }
 
-        public Color color { get => colorMax; set => colorMax = value; }
+        public Color color => colorMax;
 
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -192,7 +187,7 @@ public sealed class ParticleSystem : Component
         public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
         public float rateOverTimeMultiplier { get => s.rateOverTime.multiplier; set => s.rateOverTime.multiplier = value; }
         public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value; }
-        public float rateOverDistanceMultiplier { get => s.rateOverDistance.multiplier; set => s.rateOverDistance.multiplier = value; }
+        public float rateOverDistanceMultiplier => s.rateOverDistance.multiplier;
         public int burstCount => s.bursts.Length;
         public Burst GetBurst(int index) => s.bursts[index];
         public void SetBursts(Burst[] bursts) => s.bursts = (Burst[])bursts.Clone();
@@ -215,7 +210,7 @@ public sealed class ParticleSystem : Component
     {
         private readonly ParticleState s;
         internal TrailModule(ParticleState s) => this.s = s;
-        public bool enabled { get => s.trails; set => s.trails = value; }
+        public bool enabled => s.trails;
         public bool inheritParticleColor { get => s.inheritParticleColor; set => s.inheritParticleColor = value; }
         public MinMaxGradient colorOverTrail { get => s.colorOverTrail; set => s.colorOverTrail = value; }
         public MinMaxGradient colorOverLifetime { get => s.trailColorOverLifetime; set => s.trailColorOverLifetime = value; }

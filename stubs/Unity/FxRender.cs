@@ -5,14 +5,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
+    public enum LightRenderMode { Auto }
     public enum LineAlignment { View, TransformZ }
 
     public class Renderer : Component
@@ -51,14 +51,9 @@ namespace UnityEngine
                 }
                 return sharedMaterials;
             }
-            set => sharedMaterials = value;
         }
 
-        public Material material
-        {
-            get => materials.Length > 0 ? _materials[0] : null;
-            set => sharedMaterial = value;
-        }
+        public Material material => materials.Length > 0 ? _materials[0] : null;
 
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
 
@@ -113,11 +108,7 @@ namespace UnityEngine
         [field: SerializeField] public Color startColor { get; set; } = Color.white;
         [field: SerializeField] public Color endColor { get; set; } = Color.white;
 
-        public int positionCount
-        {
-            get => _positions.Length;
-            set => Array.Resize(ref _positions, Mathf.Max(0, value));
-        }
+        public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Mathf.Max(0, value)); }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];
@@ -126,22 +117,15 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
 
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : default;
-        public void SetFloat(string name, float value) => _floats[name] = value;
 
-        public void Clear()
-        {
-            _colors.Clear();
-            _floats.Clear();
-        }
+        public void Clear() => _colors.Clear();
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             foreach (var kv in other._colors) _colors[kv.Key] = kv.Value;
-            foreach (var kv in other._floats) _floats[kv.Key] = kv.Value;
         }
     }
 
@@ -157,9 +141,8 @@ namespace UnityEngine
             this.name = name;
             properties = name switch
             {
-                "Custom/Creature" or "Custom/Player" => [.. Standard, "_Hue", "_Saturation", "_Value"],
+                "Custom/Creature" => [.. Standard, "_Hue", "_Saturation", "_Value"],
                 "Particles/Standard Unlit" => ["_Color", "_MainTex", "_EmissionColor"],
-                "Legacy Shaders/Particles/Alpha Blended" => ["_TintColor", "_MainTex"],
                 _ => Standard,
             };
         }
@@ -189,8 +172,8 @@ namespace UnityEngine
             _keywords = new HashSet<string>(source._keywords);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Color color => GetColor("_Color");
+        public Texture mainTexture => GetTexture("_MainTex");
 
         public bool HasProperty(string name) =>
             (shader != null && Array.IndexOf(shader.properties, name) >= 0) ||
@@ -201,11 +184,9 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetFloat(string name, float value) => _floats[name] = value;
+        public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class Light : Behaviour
@@ -219,14 +200,5 @@ namespace UnityEngine
         [field: SerializeField] public int cullingMask { get; set; } = -1;
     }
 
-    public sealed class AudioClip : Object { }
-
-    public sealed class AudioSource : Behaviour
-    {
-        [field: SerializeField] public AudioClip clip { get; set; }
-        [field: SerializeField] public float volume { get; set; } = 1f;
-        [field: SerializeField] public bool loop { get; set; }
-
-        public void Play() { }
-    }
+    public sealed class AudioSource : Behaviour { }
 }

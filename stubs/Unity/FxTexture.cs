@@ -5,10 +5,8 @@ using StbImageSharp;
 
 namespace UnityEngine;
 
-public enum TextureFormat { RGB24 = 3, RGBA32, ARGB32 }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum CameraClearFlags { Skybox = 1, SolidColor, Depth, Nothing }
+public enum TextureFormat { RGB24 = 3, RGBA32 }
+public enum CameraClearFlags { Skybox = 1, SolidColor }
 
 public class Texture : Object
 {
@@ -17,8 +15,6 @@ public class Texture : Object
 
     public int width { get; private set; }
     public int height { get; private set; }
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    public TextureWrapMode wrapMode { get; set; }
 
     internal void Allocate(int w, int h)
     {
@@ -32,7 +28,8 @@ public sealed class Texture2D : Texture
     public Texture2D(int width, int height) => Allocate(width, height);
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Allocate(width, height);
 
-    private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(v, 0, n - 1) : (v % n + n) % n;
+    // coordinates repeat
+    private static int Wrap(int v, int n) => (v % n + n) % n;
 
     public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
 
@@ -41,7 +38,6 @@ public sealed class Texture2D : Texture
         if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
     }
 
-    public Color[] GetPixels() => (Color[])pixels.Clone();
     public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Mathf.Min(colors.Length, pixels.Length));
 
     public Color GetPixelBilinear(float u, float v)
@@ -53,7 +49,7 @@ public sealed class Texture2D : Texture
             Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
     }
 
-    public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+    public void Apply() { }
 
     // copies from RenderTexture.active
     public void ReadPixels(Rect source, int destX, int destY)
@@ -88,16 +84,12 @@ public sealed class Camera : Behaviour
     [field: SerializeField] public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
     [field: SerializeField] public bool orthographic { get; set; }
     [field: SerializeField] public float orthographicSize { get; set; } = 5f;
-    [field: SerializeField] public float fieldOfView { get; set; } = 60f;
     [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
     [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
-    [field: SerializeField] public int cullingMask { get; set; } = -1;
 
     public void Render()
     {
-        var target = targetTexture;
-        if (target != null && clearFlags is CameraClearFlags.Skybox or CameraClearFlags.SolidColor)
-            Array.Fill(target.pixels, backgroundColor);
+        if (targetTexture != null) Array.Fill(targetTexture.pixels, backgroundColor);
     }
 }
 
@@ -115,7 +107,7 @@ public sealed class Sprite : Object
 public static class ImageConversion
 {
     // decoding is StbImageSharp's; its rows run top-down
-    public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
+    public static bool LoadImage(this Texture2D tex, byte[] data)
     {
         ImageResult image;
         try { image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
@@ -139,13 +131,7 @@ public static class ColorUtility
     public static bool TryParseHtmlString(string htmlString, out Color color)
     {
         color = default;
-        string s = (htmlString ?? "").Trim().ToLowerInvariant();
-        s = s switch
-        {
-            "red" => "#ff0000", "green" => "#008000", "blue" => "#0000ff", "white" => "#ffffff",
-            "black" => "#000000", "yellow" => "#ffff00", "cyan" => "#00ffff", "magenta" => "#ff00ff",
-            "grey" or "gray" => "#808080", "orange" => "#ffa500", _ => s,
-        };
+        string s = (htmlString ?? "").Trim();
         if (s.Length < 2 || s[0] != '#') return false;
         string hex = s.Substring(1);
         if (hex.Length is 3 or 4)
@@ -159,11 +145,5 @@ public static class ColorUtility
             return false;
         color = new Color((v >> 24) / 255f, (v >> 16 & 255) / 255f, (v >> 8 & 255) / 255f, (v & 255) / 255f);
         return true;
-    }
-
-    public static string ToHtmlStringRGBA(Color color)
-    {
-        static int B(float f) => Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
-        return $"{B(color.r):X2}{B(color.g):X2}{B(color.b):X2}{B(color.a):X2}";
     }
 }
