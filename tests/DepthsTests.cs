@@ -7,10 +7,6 @@ namespace Tests
 {
     public class DepthsTests
     {
-        static SE_SeaDepths Depths(Character c) => c.GetSEMan().GetStatusEffect(Plugin.DepthsName.GetStableHashCode()) as SE_SeaDepths;
-
-        static string Stacks(Character c) => Depths(c)?.GetIconText();
-
         // A damageless hit from the player carrying a feeder, as pools, whirlpool, shoal and parry deliver them.
         static void Soak(Character target, string feeder)
         {
@@ -26,11 +22,11 @@ namespace Tests
             var fish = Host.Spawn("CatFish_RtD", new Vector3(0f, 31f, 10f));
             Soak(fish, Plugin.PuddleFeedName);
             Soak(fish, Plugin.WhirlFeedName);
-            Assert.Equal("2", Stacks(fish));
+            Assert.Equal("2", World.Stacks(fish));
             Assert.Null(fish.transform.Find("vfx_Wet_SeaShardHeavy(Clone)"));
             Soak(fish, Plugin.ShoalFeedName);
-            Assert.Equal("3", Stacks(fish));
-            Assert.Equal(-0.18f, Depths(fish).m_speedModifier, 0.001f);
+            Assert.Equal("3", World.Stacks(fish));
+            Assert.Equal(-0.18f, World.Depths(fish).m_speedModifier, 0.001f);
             Assert.NotNull(fish.transform.Find("vfx_Wet_SeaShardHeavy(Clone)"));
             Assert.False(fish.IsStaggering());
 
@@ -38,8 +34,8 @@ namespace Tests
             Soak(fish, Plugin.ParryFeedName);
             Assert.Equal(1200f - 39.2f, fish.GetHealth(), 0.01f);
             Assert.True(fish.IsStaggering());
-            Assert.Equal("", Stacks(fish));
-            Assert.Equal(0f, Depths(fish).m_speedModifier);
+            Assert.Equal("", World.Stacks(fish));
+            Assert.Equal(0f, World.Depths(fish).m_speedModifier);
             Assert.NotEmpty(World.Live("SeaShard_geyser"));
         }
 
@@ -54,17 +50,17 @@ namespace Tests
                 Soak(fish, Plugin.PuddleFeedName);
                 Soak(boss, Plugin.PuddleFeedName);
             }
-            Assert.Equal(("4", "4"), (Stacks(fish), Stacks(boss)));
-            Assert.Equal(0f, Depths(boss).m_speedModifier);
+            Assert.Equal(("4", "4"), (World.Stacks(fish), World.Stacks(boss)));
+            Assert.Equal(0f, World.Depths(boss).m_speedModifier);
 
-            Depths(fish).Feed(3, 0f);
-            Assert.Equal("", Stacks(fish));
+            World.Depths(fish).Feed(3, 0f);
+            Assert.Equal("", World.Stacks(fish));
             Host.RunFrames(87);
-            Depths(fish).Feed(1, 0f);
-            Assert.Equal("", Stacks(fish));
+            World.Depths(fish).Feed(1, 0f);
+            Assert.Equal("", World.Stacks(fish));
             Host.RunFrames(4);
-            Depths(fish).Feed(1, 0f);
-            Assert.Equal("1", Stacks(fish));
+            World.Depths(fish).Feed(1, 0f);
+            Assert.Equal("1", World.Stacks(fish));
 
             var health = boss.GetHealth();
             Soak(boss, Plugin.PuddleFeedName);
@@ -78,15 +74,15 @@ namespace Tests
             World.Boot();
             var fish = Host.Spawn("CatFish_RtD", new Vector3(0f, 31f, 10f));
             Soak(fish, Plugin.ParryFeedName);
-            Assert.Equal("2", Stacks(fish));
+            Assert.Equal("2", World.Stacks(fish));
             Soak(fish, Plugin.ShoalFeedName);
             Soak(fish, Plugin.ShoalFeedName);
             Host.RunFrames(45);
             Soak(fish, Plugin.ShoalFeedName);
-            Assert.Equal("3", Stacks(fish));
+            Assert.Equal("3", World.Stacks(fish));
             Host.RunFrames(16);
             Soak(fish, Plugin.ShoalFeedName);
-            Assert.Equal("4", Stacks(fish));
+            Assert.Equal("4", World.Stacks(fish));
         }
     }
 }

@@ -8,8 +8,6 @@ namespace Tests
 {
     public class GearTests
     {
-        static ItemDrop.ItemData.SharedData Shared(string item) => ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared;
-
         static Character Foe(float x, float z) => Host.Spawn("Greydwarf", new Vector3(x, 31f, z));
 
         // The staff takes both hands: it goes to the bag for the shield. The long frame ends any earlier cooldown.
@@ -36,7 +34,7 @@ namespace Tests
         public void ShieldParryWaveHitsAroundAndABlockedMeleeHitSplashesTheAttacker()
         {
             ShieldUp();
-            var s = Shared("SeaScaleShield_RtD");
+            var s = World.Shared("SeaScaleShield_RtD");
             Assert.Equal((152f, 1.73f, 58f, -0.05f), (s.m_blockPower, s.m_timedBlockBonus, s.m_deflectionForce, s.m_movementModifier));
             Character near = Foe(2f, 0f), attacker = Foe(0f, 4f);
             var slow = "SeaShardParrySlowed".GetStableHashCode();
@@ -85,7 +83,7 @@ namespace Tests
         public void HarpoonCarriesItsBalanceAndDropsFromFishFolkAndAlwaysFromBelzor()
         {
             World.Boot();
-            var s = Shared("SeaShardSpear_RtD");
+            var s = World.Shared("SeaShardSpear_RtD");
             s.m_damagesPerLevel.m_pierce = 6f;
             World.Call("Apply");
             Assert.Equal((136f, 60f, 0f), (s.m_damages.m_pierce, s.m_damages.m_poison, s.m_damagesPerLevel.m_pierce));
@@ -101,12 +99,12 @@ namespace Tests
         public void StaffAndCapeCarryTheirBalance()
         {
             World.Boot();
-            var staff = Shared("SeaShardStaff_RtD");
+            var staff = World.Shared("SeaShardStaff_RtD");
             staff.m_damagesPerLevel.m_frost = 9f;
             World.Call("Apply");
             Assert.Equal((112f, 112f, 0f), (staff.m_damages.m_frost, staff.m_damages.GetTotalDamage(), staff.m_damagesPerLevel.m_frost));
             Assert.Equal((55f, 2.3f, 23f), (staff.m_blockPower, staff.m_timedBlockBonus, staff.m_deflectionForce));
-            var cape = Shared("SeaFareCape_RtD");
+            var cape = World.Shared("SeaFareCape_RtD");
             Assert.Equal((14f, 2.3f), (cape.m_armor, cape.m_armorPerLevel));
         }
 
@@ -118,7 +116,7 @@ namespace Tests
             {
                 var m = ObjectDB.instance.GetItemPrefab(item).GetComponentInChildren<Renderer>(true).sharedMaterial;
                 Assert.Equal((look + "_albedo", Color.white), (m.mainTexture.name, m.color));
-                Assert.Equal("icon_" + look, Assert.Single(Shared(item).m_icons).texture.name);
+                Assert.Equal("icon_" + look, Assert.Single(World.Shared(item).m_icons).texture.name);
                 Assert.True(item != "SeaFareCape_RtD" || m.name.StartsWith("CapeAsksvin"));
             }
         }

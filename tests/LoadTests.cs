@@ -16,8 +16,6 @@ namespace Tests
 {
     public class LoadTests
     {
-        static ItemDrop.ItemData.SharedData Shared(string item) => ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared;
-
         [Fact]
         public void AwakeBindsTheSettingsPatchesTheGameAndJoinsJotunnsEvents()
         {
@@ -27,7 +25,7 @@ namespace Tests
                 (typeof(Attack), "GetAttackEitr"), (typeof(Humanoid), "StartAttack") })
                 Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(m.Item1, m.Item2)).Owners);
             Assert.NotNull(ZNetScene.instance.GetPrefab("SeaPoisonStaff_projectile"));
-            Assert.Equal("$seashard_name_SeaShardStaff_RtD", Shared("SeaShardStaff_RtD").m_name);
+            Assert.Equal("$seashard_name_SeaShardStaff_RtD", World.Shared("SeaShardStaff_RtD").m_name);
         }
 
         [Fact]
@@ -37,7 +35,7 @@ namespace Tests
             string[] names = { "SeaPoisonStaff_projectile", "SeaPoisonStaff_puddle", "SeaPoisonStaff_whirlpool", "SeaPoisonStaff_shoal", "SeaShard_parrywave", "SeaShard_geyser" };
             var made = names.Select(ZNetScene.instance.GetPrefab).ToArray();
             Assert.All(made, p => Assert.Contains(p, ZNetScene.instance.m_prefabs));
-            var staff = Shared("SeaShardStaff_RtD");
+            var staff = World.Shared("SeaShardStaff_RtD");
             Assert.Same(made[0], staff.m_attack.m_attackProjectile);
             Assert.Same(made[2], staff.m_secondaryAttack.m_spawnOnTrigger);
 
@@ -52,7 +50,7 @@ namespace Tests
                 Assert.Same(made[i], scene.GetPrefab(names[i]));
                 Assert.Single(scene.m_prefabs, p => p.name == names[i]);
             }
-            Assert.Same(made[0], Shared("SeaShardStaff_RtD").m_attack.m_attackProjectile);
+            Assert.Same(made[0], World.Shared("SeaShardStaff_RtD").m_attack.m_attackProjectile);
         }
 
         static T Inactive<T>() where T : Component
@@ -73,7 +71,7 @@ namespace Tests
         public void NamesAndLoreReadInEnglishUkrainianAndRussian()
         {
             World.Boot();
-            var staff = Shared("SeaShardStaff_RtD");
+            var staff = World.Shared("SeaShardStaff_RtD");
             foreach (var (lang, name, lore) in new[] { ("English", "Helm of the Depths", "The steering wheel"),
                 ("Ukrainian", "Кермо Глибин", "Кермове колесо"), ("Russian", "Штурвал Глубин", "Штурвал драккара") })
             {

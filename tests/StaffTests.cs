@@ -14,8 +14,6 @@ namespace Tests
 
         static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 0.01f, $"{want} != {got}");
 
-        static string Stacks(Character c) => c.GetSEMan().GetStatusEffect("SeaShardDepths".GetStableHashCode())?.GetIconText();
-
         // The attacker lands a blockable melee hit on the player, who raised the staff `raised` frames before.
         static void Strike(Character attacker, int raised = 1)
         {
@@ -50,7 +48,7 @@ namespace Tests
             Assert.Equal((137f, 128f), (player.GetEitr(), player.GetStamina()));
             Host.RunFrames(10);
             Assert.NotEmpty(World.Live("fx_float_hitwater"));
-            Assert.Equal("1", Stacks(fish));
+            Assert.Equal("1", World.Stacks(fish));
             var impact = World.Live("SeaPoisonStaff_hit").Single().transform.position;
             var pools = World.Live("SeaPoisonStaff_puddle");
             Assert.Equal(2, pools.Count);
@@ -62,7 +60,7 @@ namespace Tests
             var health = fish.GetHealth();
             Host.RunFrames(40);
             Assert.Equal(health - 30f, fish.GetHealth());
-            Assert.Equal("3", Stacks(fish));
+            Assert.Equal("3", World.Stacks(fish));
         }
 
         [Fact]
@@ -84,7 +82,7 @@ namespace Tests
             Near(new Vector3(0f, 31f, 10f), World.Live("SeaPoisonStaff_shoal").Single().transform.position);
             Host.RunFrames(40);
             Assert.InRange(fish.transform.position.z, 10f, 11f);
-            Assert.NotNull(Stacks(fish));
+            Assert.NotNull(World.Stacks(fish));
             Host.RunFrames(85);
             Assert.Single(World.Live("SeaPoisonStaff_spinburst"));
             Assert.True(fish.IsStaggering());
@@ -106,7 +104,7 @@ namespace Tests
             var attacker = Host.Spawn("Greydwarf", new Vector3(0f, 31f, 2f));
             Strike(attacker);
             Assert.Equal(5f, attacker.transform.position.z, 0.01f);
-            Assert.Equal("2", Stacks(attacker));
+            Assert.Equal("2", World.Stacks(attacker));
             Assert.Equal(100f, player.GetHealth());
         }
 

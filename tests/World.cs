@@ -23,6 +23,13 @@ namespace Tests
             return dir;
         }
 
+        public static ItemDrop.ItemData.SharedData Shared(string item) => ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared;
+
+        public static SE_SeaDepths Depths(Character c) => c.GetSEMan().GetStatusEffect(Plugin.DepthsName.GetStableHashCode()) as SE_SeaDepths;
+
+        // Icy Water stacks as its icon shows them ("" at none).
+        public static string Stacks(Character c) => Depths(c)?.GetIconText();
+
         public static string ConfigFile(string dir) => Path.Combine(dir, Plugin.Guid + ".cfg");
 
         // What the plug-in and the game print while the action runs.
