@@ -499,8 +499,9 @@ namespace SeaShardArsenal
             /// the call goes ahead when TryNeckCall allows it, and the secondary attack dismisses
             /// instead of attacking.
             /// </summary>
-            private static bool Prefix(Humanoid __instance, bool secondaryAttack)
+            private static bool Prefix(Humanoid __instance, bool secondaryAttack, out bool __state)
             {
+                __state = false;
                 Player player = __instance as Player;
                 if (player == null || player != Player.m_localPlayer)
                 {
@@ -519,7 +520,20 @@ namespace SeaShardArsenal
                     DismissNecks(player);
                     return false;
                 }
-                return TryNeckCall(player);
+                __state = TryNeckCall(player);
+                return __state;
+            }
+
+            /// <summary>
+            /// A call that TryNeckCall let through but the game did not start (too little
+            /// stamina) is taken back, so no Neck is pending and a stray one is unsummoned.
+            /// </summary>
+            private static void Postfix(bool __result, bool __state)
+            {
+                if (__state && !__result)
+                {
+                    _pendingNecks = 0;
+                }
             }
         }
     }

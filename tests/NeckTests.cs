@@ -71,7 +71,15 @@ namespace Tests
             p.StartAttack(null, true);
             Assert.False(p.StartAttack(null, false));
             Host.RunFrames(19);
-            Assert.True(p.StartAttack(null, false));
+            // A call the game turns down for stamina is taken back: a stray is unsummoned and the next press calls.
+            p.m_stamina = 2f;
+            Assert.False(p.StartAttack(null, false));
+            var stray = Host.Spawn("NeckSummon_RtD", new Vector3(3f, 31f, 3f));
+            Host.RunFrames(30);
+            p.m_stamina = 150f;
+            Assert.True(!stray && p.StartAttack(null, false));
+            Host.RunFrames(2);
+            Assert.Equal(2, Necks().Count);
         }
 
         [Fact]
