@@ -43,23 +43,16 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = "config";
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-    }
-
     public class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException(GetType().Name + " has no [BepInPlugin]");
-            Info = new PluginInfo { Metadata = meta };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -75,7 +68,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
 
         void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
     }

@@ -40,8 +40,6 @@ namespace PassiveTree
 
         public static void Tag(GameObject prefab) => Thralls.Add(prefab.name);
 
-        public static bool IsThrall(string prefabName) => Thralls.Contains(prefabName.Replace("(Clone)", ""));
-
         internal static void Reset() => Thralls.Clear();
     }
 

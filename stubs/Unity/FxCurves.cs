@@ -24,7 +24,6 @@ public class Gradient
     [SerializeField] private GradientColorKey[] _c = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
     [SerializeField] private GradientAlphaKey[] _a = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-    public GradientColorKey[] colorKeys => (GradientColorKey[])_c.Clone();
     public GradientAlphaKey[] alphaKeys => (GradientAlphaKey[])_a.Clone();
 
     public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
@@ -45,10 +44,4 @@ public class AnimationCurve
 
     public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
         new AnimationCurve { _t0 = timeStart, _v0 = valueStart, _t1 = timeEnd, _v1 = valueEnd, _ease = true };
-
-    public float Evaluate(float time)
-    {
-        float k = Mathf.Clamp01(_t1 > _t0 ? (time - _t0) / (_t1 - _t0) : 1f);
-        return Mathf.Lerp(_v0, _v1, _ease ? k * k * (3f - 2f * k) : k);
-    }
 }

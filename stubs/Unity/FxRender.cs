@@ -18,7 +18,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         [SerializeField] private Material[] _materials = new Material[0];
-        private readonly HashSet<Material> _instances = new HashSet<Material>();
         private MaterialPropertyBlock _block;
 
         [field: SerializeField] public bool enabled { get; set; } = true;
@@ -36,24 +35,6 @@ namespace UnityEngine
             get => (Material[])_materials.Clone();
             set => _materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
-
-        // first use swaps each slot for this renderer's own copy, as Unity does
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++)
-                {
-                    var m = _materials[i];
-                    if (m == null || _instances.Contains(m)) continue;
-                    _materials[i] = new Material(m) { name = m.name + " (Instance)" };
-                    _instances.Add(_materials[i]);
-                }
-                return sharedMaterials;
-            }
-        }
-
-        public Material material => materials.Length > 0 ? _materials[0] : null;
 
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
 
@@ -111,7 +92,6 @@ namespace UnityEngine
         public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Mathf.Max(0, value)); }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public sealed class MaterialPropertyBlock
@@ -185,7 +165,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
     }
 

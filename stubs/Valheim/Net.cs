@@ -33,17 +33,11 @@ public class ZDO
 
     public long GetLong(string name, long defaultValue = 0L) => Get(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public void Set(string name, long value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, bool value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
-    public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
 }
 
@@ -75,7 +69,6 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid();
 
     public void Register(string name, System.Action<long> f) => (m_rpcs ??= new Dictionary<string, System.Delegate>())[name] = f;
-    public void Register<T>(string name, System.Action<long, T> f) => (m_rpcs ??= new Dictionary<string, System.Delegate>())[name] = f;
 
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
