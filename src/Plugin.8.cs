@@ -561,10 +561,10 @@ namespace SeaShardArsenal
                     as SE_SeaDepths;
 
                 // A new depths effect already counted one stack in its Setup, so only the rest are
-                // added, with no interval to throttle them.
-                if (depths != null && m_count > 1)
+                // added. The interval starts here, so later hits of the same moment add nothing.
+                if (depths != null)
                 {
-                    depths.Feed(m_count - 1, 0f);
+                    depths.Feed(m_count - 1, m_interval);
                 }
 
                 // Returns so the fresh effect is not fed a second time.

@@ -83,6 +83,12 @@ namespace Tests
             Host.RunFrames(16);
             Soak(fish, Plugin.ShoalFeedName);
             Assert.Equal("4", World.Stacks(fish));
+
+            // A shoal's hits in one moment on a target with no depths yet add one stack together.
+            var fresh = Host.Spawn("CatFish_RtD", new Vector3(5f, 31f, 10f));
+            Soak(fresh, Plugin.ShoalFeedName);
+            Soak(fresh, Plugin.ShoalFeedName);
+            Assert.Equal("1", World.Stacks(fresh));
         }
     }
 }
