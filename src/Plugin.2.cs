@@ -136,14 +136,14 @@ public sealed partial class Plugin : BaseUnityPlugin
             // Presets below 3 reset every stored layer, light and spiral entry to its default,
             // then record 3 so this runs only once. The edit fields are not in _labEntries;
             // LoadEditor below refills them from the reset layer.
-            if (presetEntry.Value < 3)
+            if (presetEntry.Value < LabPreset)
             {
                 foreach (var entry in _labEntries)
                 {
                     entry.BoxedValue = entry.DefaultValue;
                 }
-                presetEntry.Value = 3;
-                Logger.LogInfo($"Effect lab: set {3} from the mod applied");
+                presetEntry.Value = LabPreset;
+                Logger.LogInfo($"Effect lab: set {LabPreset} from the mod applied");
             }
             LoadEditor();
             _editLayer.SettingChanged += (_, __) =>
@@ -309,7 +309,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             _previewKind = kind;
             // The 0.3 s delay lets a rebuild triggered by the same change start first.
-            _previewAt = Time.unscaledTime + 0.3f;
+            _previewAt = Time.unscaledTime + LabRebuildDelay;
         }
 
         void Update()
@@ -320,7 +320,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
             // This is a debounce. MarkLab restarts the 0.3 s wait on each change, so a drag
             // rebuilds once, 0.3 s after the last step. -1 means nothing is pending.
-            if (_labChanged >= 0f && Time.unscaledTime - _labChanged >= 0.3f)
+            if (_labChanged >= 0f && Time.unscaledTime - _labChanged >= LabRebuildDelay)
             {
                 _labChanged = -1f;
                 RebuildLab();

@@ -217,8 +217,8 @@ namespace SeaShardArsenal
             var shared = item.m_itemData.m_shared;
             shared.m_damages = Split(Above(NordSpearDamage), HarpoonMix);
             shared.m_blockPower = Above(NordSpearBlock);
-            shared.m_timedBlockBonus = AboveFine(2f);
-            shared.m_deflectionForce = Above(20f);
+            shared.m_timedBlockBonus = AboveFine(NordSpearParry);
+            shared.m_deflectionForce = Above(NordSpearDeflection);
             // The default value zeroes every per-level damage, so upgrading the harpoon adds no
             // damage.
             shared.m_damagesPerLevel = default;
@@ -228,7 +228,7 @@ namespace SeaShardArsenal
         private void ApplyHarpoonDrops(ZNetScene scene)
         {
             var harpoon = scene.GetPrefab(HarpoonName);
-            if (harpoon == null) { WarnOnce("SeaShardSpear_RtD-drop", "harpoon prefab not found, drops unchanged"); return; }
+            if (harpoon == null) { WarnOnce(HarpoonName + "-drop", "harpoon prefab not found, drops unchanged"); return; }
             int changed = 0;
             foreach (var creature in HarpoonCarriers)
             {
@@ -268,9 +268,9 @@ namespace SeaShardArsenal
             // within 40 m, else a point 25 m ahead.
             var origin = player.GetEyePoint() + look * 1f;
             var facing = Quaternion.LookRotation(look);
-            var target = Physics.Raycast(origin, look, out var hit, 40f, PreviewMask,
+            var target = Physics.Raycast(origin, look, out var hit, PreviewRange, PreviewMask,
                 QueryTriggerInteraction.Ignore)
-                ? hit.point : origin + look * 25f;
+                ? hit.point : origin + look * PreviewMissDistance;
 
             switch (kind)
             {
@@ -291,7 +291,7 @@ namespace SeaShardArsenal
             // The flight speed comes from the staff's projectile speed, else 30. A 25 m shot at 30
             // m/s lasts about 0.83 s.
             float velocity = staff != null && staff.m_itemData.m_shared.m_attack.m_projectileVel > 0f
-                ? staff.m_itemData.m_shared.m_attack.m_projectileVel : 30f;
+                ? staff.m_itemData.m_shared.m_attack.m_projectileVel : PreviewFallbackSpeed;
             var copy = Instantiate(_shotVisual.gameObject, origin, facing);
             copy.name = "SeaShard_lab_preview";
             var go = copy.AddComponent<LabFlight>();
@@ -309,7 +309,7 @@ namespace SeaShardArsenal
             var ring = _whirlpool != null ? _whirlpool.transform.Find("vortex") : null;
             if (aoe == null || ring == null) return;
             bool ignored;
-            var point = GroundRing.Surface(AimPoint(player, 25f), out ignored);
+            var point = GroundRing.Surface(AimPoint(player, WhirlRange), out ignored);
             var copy = Instantiate(ring.gameObject, point + ring.localPosition, Quaternion.identity);
             copy.name = "SeaShard_lab_preview";
             copy.AddComponent<LabFlight>().m_time = aoe.m_ttl;
@@ -376,7 +376,7 @@ namespace SeaShardArsenal
         {
             var prefab = scene.GetPrefab(NeckName);
             var body = prefab != null ? prefab.transform.Find(NeckBody)?.GetComponent<Renderer>() : null;
-            if (body == null || body.sharedMaterial == null) return "NeckSummon_RtD body missing";
+            if (body == null || body.sharedMaterial == null) return $"{NeckName} body missing";
             int count = Repaint(body.gameObject, body.sharedMaterial.name, NeckSkin);
             var pads = prefab.transform.Find(NeckPads)?.GetComponent<Renderer>();
             // The pads take the body's material, so they show the same repaint.

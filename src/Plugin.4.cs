@@ -48,12 +48,12 @@ namespace SeaShardArsenal
             {
                 tameable.m_commandable = true;
                 // The leash matches the 60 m range within which Claim accepts a new Neck.
-                tameable.m_unsummonDistance = 60f;
+                tameable.m_unsummonDistance = NeckLeash;
             }
             neck.AddComponent<NeckBond>();
             Logger.LogInfo(NeckName + ": Path of Valheiman thrall (eitr held "
-                + 60f + ", life " + NeckLife + " s, quality " + 1 + ", "
-                + "hits x" + NeckPower + ", leash " + 60f + " m)");
+                + NeckReserve + ", life " + NeckLife + " s, quality " + NeckQuality + ", "
+                + "hits x" + NeckPower + ", leash " + NeckLeash + " m)");
         }
 
         private static void AddNeckTranslations()
@@ -95,14 +95,14 @@ namespace SeaShardArsenal
             }
             // One Neck per full 60 eitr, rounded down: 150 eitr calls 2, and 59 calls none. This
             // method only counts eitr and deducts none.
-            int count = Mathf.FloorToInt(player.GetEitr() / 60f);
+            int count = Mathf.FloorToInt(player.GetEitr() / NeckReserve);
             if (count < 1)
             {
                 Hud.instance?.EitrBarEmptyFlash();
                 player.Message(MessageHud.MessageType.Center, MsgNoEitr);
                 // The short lock keeps the empty-bar flash and message from repeating while the
                 // button is held.
-                _neckLockUntil = Time.time + 0.6f;
+                _neckLockUntil = Time.time + NeckCommandLock;
                 return false;
             }
             // This opens the claim window, and Claim counts the Necks down as they spawn.
@@ -124,7 +124,7 @@ namespace SeaShardArsenal
             // The lock is set before the lookup, so presses within 0.6 s do nothing even when no
             // Neck is dismissed. TryNeckCall checks the same lock, so a dismiss also blocks a call
             // for that time.
-            _neckLockUntil = Time.time + 0.6f;
+            _neckLockUntil = Time.time + NeckCommandLock;
             List<Character> necks = OwnNecks(player);
             // An aimed Neck goes alone. With no aim, every owned Neck goes, and an empty list
             // dismisses nothing and shows no message.
@@ -175,19 +175,17 @@ namespace SeaShardArsenal
             {
                 return null;
             }
-            const float range = 60f;
-            const float cone = 6f;
             Transform cam = GameCamera.instance.transform;
             Character best = null;
             // Starting at the cone width makes the cone the first bound, and each closer match
             // narrows it. The Neck nearest the crosshair within 6 degrees and 60 m wins, the later
             // one on a tie.
-            float bestAngle = cone;
+            float bestAngle = RecallCone;
             foreach (Character neck in necks)
             {
                 Vector3 to = neck.GetCenterPoint() - cam.position;
                 float angle = Vector3.Angle(cam.forward, to);
-                if (to.magnitude <= range && angle <= bestAngle)
+                if (to.magnitude <= RecallReach && angle <= bestAngle)
                 {
                     bestAngle = angle;
                     best = neck;
@@ -221,7 +219,7 @@ namespace SeaShardArsenal
                 || _pendingNecks <= 0
                 || Time.time > _pendingUntil
                 || Vector3.Distance(player.transform.position,
-                    bond.transform.position) > 60f)
+                    bond.transform.position) > NeckLeash)
             {
                 netView.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon");
                 return;
@@ -233,15 +231,15 @@ namespace SeaShardArsenal
             zdo.Set("pt_minion_born", ZNet.instance.GetTime().Ticks);
             zdo.Set("pt_minion_life", NeckLife);
             zdo.Set("pt_minion_life0", NeckLife);
-            zdo.Set("pt_minion_q", 1);
+            zdo.Set("pt_minion_q", NeckQuality);
             zdo.Set("pt_minion_keeper", playerID);
-            zdo.Set("pt_minion_cost", 60f);
+            zdo.Set("pt_minion_cost", NeckReserve);
             zdo.Set("pt_tamer", playerID);
             bond.GetComponent<Tameable>()?.Command(player, message: false);
             bond.GetComponent<PassiveTree.MinionLife>()?.Begin();
             // The 60 here matches the per-Neck cost stored above and the 60 eitr per Neck that
             // TryNeckCall counts.
-            PassiveTree.MinionReserve.Hold(zdo.m_uid, 60f, NeckLife, false);
+            PassiveTree.MinionReserve.Hold(zdo.m_uid, NeckReserve, NeckLife, false);
             // The flag is still false only for the first Neck of a call, so only that one plays
             // the call's sound.
             NeckArrived(bond.transform.position, !_batchSpawned);
@@ -260,7 +258,7 @@ namespace SeaShardArsenal
                 // left, angle = 0.5 / 1 * 2π = π, so it lands 2 m along -x from the first.
                 float angle = (i + 0.5f) / _pendingNecks * Mathf.PI * 2f;
                 Vector3 offset = new Vector3(Mathf.Cos(angle), 0f,
-                    Mathf.Sin(angle)) * 2f;
+                    Mathf.Sin(angle)) * BatchRadius;
                 UnityEngine.Object.Instantiate(neckPrefab,
                     bond.transform.position + offset,
                     bond.transform.rotation);
@@ -328,7 +326,7 @@ namespace SeaShardArsenal
             if (ring == null)
             {
                 UnityEngine.Object.DestroyImmediate(fx);
-                WarnOnce("fx_float_hitwater", "water ring not found, dismissed Necks just vanish");
+                WarnOnce(RingSource, "water ring not found, dismissed Necks just vanish");
                 return null;
             }
             // The ring is one non-looping burst. The timed destruction removes the spent object
@@ -342,7 +340,7 @@ namespace SeaShardArsenal
         private GameObject AddWaterRing(ZNetScene scene, Transform parent,
             float from, float to, float life, float alpha, float delay = 0f)
         {
-            Transform source = FindChild(Find(scene, "fx_float_hitwater"), "ring");
+            Transform source = FindChild(Find(scene, RingSource), "ring");
             if (source == null || source.GetComponent<ParticleSystem>() == null)
             {
                 return null;
@@ -441,7 +439,7 @@ namespace SeaShardArsenal
             Harmony.CreateAndPatchAll(typeof(NeckHits), Guid);
             Harmony.CreateAndPatchAll(typeof(ShieldBlockPatch), Guid);
             Harmony.CreateAndPatchAll(typeof(NeckCallPatch), Guid);
-            PatchPovTier(new Harmony("calvetro.seashardarsenal.povtier"));
+            PatchPovTier(new Harmony(Guid + ".povtier"));
             RegisterBelt();
             AddSphereTranslations();
             AddLoreTranslations();
@@ -465,7 +463,7 @@ namespace SeaShardArsenal
             File.Move(oldPath, Config.ConfigFilePath);
             // Reload makes the already loaded config read the moved file.
             Config.Reload();
-            Logger.LogInfo("Settings taken over from calvetro.seapoisonstafffx.cfg");
+            Logger.LogInfo("Settings taken over from " + OldConfigFile);
         }
 
         private void Apply()
@@ -525,7 +523,7 @@ namespace SeaShardArsenal
             {
                 return;
             }
-            GameObject source = Find(scene, "fx_float_hitwater");
+            GameObject source = Find(scene, WaterSplashEffect);
             if (source == null)
             {
                 WarnOnce("staff-hit", "water splash not found, no staff impact visual");
@@ -539,7 +537,7 @@ namespace SeaShardArsenal
                 .Select(t => t.name)
                 .ToArray());
             StripLights(hit);
-            ScaleEffect(hit, 0.3f);
+            ScaleEffect(hit, HitCloudScale);
             foreach (ParticleSystem ps in hit.GetComponentsInChildren<ParticleSystem>(true))
             {
                 bool isRing = ps.name == "ring";
@@ -561,7 +559,7 @@ namespace SeaShardArsenal
             _hitVisual = hit;
             string look = BuildHitLook(scene);
             Logger.LogInfo(string.Format("Created {0}: {1} root + ring x{2}, no droplets; lab: {3}; networked: {4}",
-                hit.name, "fx_float_hitwater", 0.3f, look, hit.GetComponent<ZNetView>() != null));
+                hit.name, WaterSplashEffect, HitCloudScale, look, hit.GetComponent<ZNetView>() != null));
         }
 
         private void EnsureClones(ZNetScene scene)
@@ -575,7 +573,7 @@ namespace SeaShardArsenal
                 _release = CreateReleaseEffect(scene);
                 if (_release != null)
                 {
-                    Logger.LogInfo("SeaPoisonStaff_release lab: " + BuildReleaseLook(scene));
+                    Logger.LogInfo(ReleaseName + " lab: " + BuildReleaseLook(scene));
                 }
             }
             if (_clone != null)
@@ -593,7 +591,7 @@ namespace SeaShardArsenal
             Projectile projectile = clone.GetComponent<Projectile>();
             if (projectile == null)
             {
-                WarnOnce("projectile", "projectile_serpent_green_RtD has no Projectile component");
+                WarnOnce("projectile", SourceProjectile + " has no Projectile component");
                 UnityEngine.Object.Destroy(clone);
                 return;
             }
@@ -622,7 +620,7 @@ namespace SeaShardArsenal
             string splash = AddWaterSplash(scene, clone);
             string spill = AddSpill(projectile);
             _clone = clone;
-            Logger.LogInfo("Created SeaPoisonStaff_projectile from projectile_serpent_green_RtD; visuals: " + visuals
+            Logger.LogInfo("Created " + CloneName + " from " + SourceProjectile + "; visuals: " + visuals
                 + "; lab: " + look + "; glow: " + glow + "; flight sound: " + flight
                 + "; water splash: " + splash + "; spill: " + spill + "; hit effects: " + Names(hitEffects));
         }
@@ -666,7 +664,7 @@ namespace SeaShardArsenal
                     renderer.sharedMaterials = materials;
                 }
             }
-            return "projectile_serpent_green_RtD water orb, teal body, no fire/sparks";
+            return SourceProjectile + " water orb, teal body, no fire/sparks";
         }
 
         private Light GlowSource(ZNetScene scene)
@@ -734,22 +732,22 @@ namespace SeaShardArsenal
 
         private string AddWaterSplash(ZNetScene scene, GameObject clone)
         {
-            GameObject splash = Find(scene, "fx_float_hitwater");
+            GameObject splash = Find(scene, WaterSplashEffect);
             if (splash == null)
             {
-                WarnOnce("fx_float_hitwater", "water splash not found, no splash on water");
+                WarnOnce(WaterSplashEffect, "water splash not found, no splash on water");
                 return "missing";
             }
             clone.AddComponent<WaterSplash>().m_effect = splash;
-            return "fx_float_hitwater";
+            return WaterSplashEffect;
         }
 
         private GameObject CreateCastPuff(ZNetScene scene)
         {
-            GameObject source = Find(scene, "fx_float_hitwater");
+            GameObject source = Find(scene, CastPuffSource);
             if (source == null)
             {
-                WarnOnce("fx_float_hitwater", "water splash source not found, no splashes on enemies hit by the whirlpool");
+                WarnOnce(CastPuffSource, "water splash source not found, no splashes on enemies hit by the whirlpool");
                 return null;
             }
             GameObject puff = UnityEngine.Object.Instantiate(source, Holder().transform, false);

@@ -18,7 +18,7 @@ namespace SeaShardArsenal
             harmony.Patch(
                 AccessTools.Method(typeof(CraftLevel), nameof(CraftLevel.Level), new[] { typeof(string), typeof(int) }),
                 postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(RelicLevel), BindingFlags.Static | BindingFlags.NonPublic)));
-            Logger.LogInfo($"Path of Valheiman counts the {Relics.Count} sea relics as {Heightmap.Biome.AshLands} gear");
+            Logger.LogInfo($"Path of Valheiman counts the {Relics.Count} sea relics as {RelicLand} gear");
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace SeaShardArsenal
         {
             if (prefab != null && Relics.Contains(prefab))
             {
-                int tier = BiomeLevels.Of(Heightmap.Biome.AshLands);
+                int tier = BiomeLevels.Of(RelicLand);
                 if (__result < tier)
                 {
                     __result = tier;
@@ -137,10 +137,10 @@ namespace SeaShardArsenal
             // to be tried again on the next call.
             _staffPatched = true;
             Logger.LogInfo(
-                $"{StaffName}: projectile -> SeaPoisonStaff_projectile, cast effects: {Names(primary.m_startEffect.m_effectPrefabs)}, " +
+                $"{StaffName}: projectile -> {CloneName}, cast effects: {Names(primary.m_startEffect.m_effectPrefabs)}, " +
                 $"release effects: {Names(primary.m_triggerEffect.m_effectPrefabs)}, look: {look}, " +
                 $"head glow: {head}; " +
-                $"block: {block}, parry x{AboveFine(2f)} pushes {60f}; spin: {spin}; icon: {icon}");
+                $"block: {block}, parry x{AboveFine(StrikeStaffParry)} pushes {StaffParryPush}; spin: {spin}; icon: {icon}");
         }
 
         // The configured sounds replace the cast's own sound effects; its other effects stay.
@@ -208,10 +208,10 @@ namespace SeaShardArsenal
 
             // Three quarters FallbackGlow and one quarter of the source light's colour.
             Color colour = Color.Lerp(source.color, FallbackGlow, 0.75f);
-            Light light = AddLight(mesh, "SeaShardArsenal_head", StaffHeadPosition, colour, 0.9f, 2.5f, source);
+            Light light = AddLight(mesh, "SeaShardArsenal_head", StaffHeadPosition, colour, HeadLightIntensity, HeadLightRange, source);
             List<string> parts = new List<string> { "light" };
             GameObject donor = Find(scene, HeadFxSource);
-            GameObject splash = Find(scene, "fx_float_hitwater");
+            GameObject splash = Find(scene, HeadMistSource);
             parts.Add(AddHeadPart(donor, "flare", light.transform, colour, HeadFlareAlpha, 1f));
             parts.Add(AddHeadPart(donor, "embers (1)", light.transform, HeadSparkColour, 0.6f, 0.5f));
 
@@ -231,7 +231,7 @@ namespace SeaShardArsenal
                     // The one-shot splash becomes a slow steady drip. Its bursts are cleared and
                     // it emits 1.5 particles a second at 15% speed, each living 0.8 to 1.4 s.
                     em.SetBursts(new ParticleSystem.Burst[0]);
-                    em.rateOverTime = 1.5f;
+                    em.rateOverTime = HeadMistRate;
                 }
                 parts.Add("water droplets");
             }
@@ -406,10 +406,10 @@ namespace SeaShardArsenal
 
             // RtDOcean's water aura cloned into a small pool: no flat floor, no lights, no colliders or
             // hit effects, per-second frost and the depths feed instead of its own damage.
-            GameObject wave = Find(scene, "WaterAOESOL_RtD");
+            GameObject wave = Find(scene, PuddleSource);
             if (wave == null)
             {
-                WarnOnce("WaterAOESOL_RtD", "water aura not found, the staff leaves no seawater pools");
+                WarnOnce(PuddleSource, "water aura not found, the staff leaves no seawater pools");
                 return;
             }
 
@@ -418,17 +418,17 @@ namespace SeaShardArsenal
             Aoe aoe = puddle.GetComponent<Aoe>();
             if (aoe == null)
             {
-                WarnOnce("puddle-aoe", "WaterAOESOL_RtD has no Aoe component");
+                WarnOnce("puddle-aoe", PuddleSource + " has no Aoe component");
                 Object.Destroy(puddle);
                 return;
             }
 
             // Trimmed to a two-metre pool lasting six seconds.
-            float factor = 2f / Mathf.Max(aoe.m_radius, 0.01f);
+            float factor = PuddleRadius / Mathf.Max(aoe.m_radius, 0.01f);
             aoe.m_damage = PuddleDamage();
             aoe.m_damagePerLevel = new HitData.DamageTypes();
-            aoe.m_radius = 2f;
-            aoe.m_ttl = 6f;
+            aoe.m_radius = PuddleRadius;
+            aoe.m_ttl = PuddleLifetime;
             aoe.m_ttlMax = 0f;
             aoe.m_hitInterval = 1f;
             aoe.m_hitOwner = false;
@@ -470,7 +470,7 @@ namespace SeaShardArsenal
                 if (ps.name == WaveCirclesPart)
                 {
                     // The wave circles loop, tinted and thinned; everything else is silenced.
-                    TintSea(ps, FallbackGlow, 0.4f);
+                    TintSea(ps, FallbackGlow, PuddleWaterAlpha);
                     main.loop = true;
                     em.rateOverTimeMultiplier *= 0.6f;
                 }
@@ -490,7 +490,7 @@ namespace SeaShardArsenal
             // Assigned last, so any early return leaves the pool unbuilt and retryable.
             _puddle = puddle;
             Logger.LogInfo(
-                $"Created {PuddleName} from {"WaterAOESOL_RtD"}: {2} x radius {2f} m, {6f} s, " +
+                $"Created {PuddleName} from {PuddleSource}: {PuddleCount} x radius {PuddleRadius} m, {PuddleLifetime} s, " +
                 $"frost {PuddleDamage().m_frost} per second x Elemental Magic, slow {SlowLightSpeed:P0} (bosses {SlowBossSpeed:P0}), +1 Icy Water a pulse; " +
                 $"{kept} particle system(s) kept, scaled x{factor:0.00}");
         }
@@ -509,7 +509,7 @@ namespace SeaShardArsenal
             projectile.m_spawnOnHit = _puddle;
             // Every impact on terrain, characters or buildings drops two pools. A projectile that
             // times out in flight drops none.
-            projectile.m_spawnCount = 2;
+            projectile.m_spawnCount = PuddleCount;
             projectile.m_spawnOnHitChance = 1f;
             projectile.m_spawnOnTerrain = true;
             projectile.m_spawnOnCharacters = true;
@@ -519,7 +519,7 @@ namespace SeaShardArsenal
             projectile.m_staticHitOnly = false;
             // Its pools are their own damage; no hit inheritance.
             projectile.m_projectilesInheritHitData = false;
-            return $"{2} x {PuddleName} around the impact";
+            return $"{PuddleCount} x {PuddleName} around the impact";
         }
 
         // One random spot 0.8 to 2.5 m out, moved onto the ground.
@@ -528,7 +528,7 @@ namespace SeaShardArsenal
             float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
             // Angle and distance are both uniform, so spots cluster towards the inner edge of the
             // ring.
-            float distance = UnityEngine.Random.Range(PuddleSpreadMin, 2.5f);
+            float distance = UnityEngine.Random.Range(PuddleSpreadMin, PuddleSpreadMax);
             Vector3 spot = GroundRing.Surface(aoe.transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, out bool overWater);
             aoe.transform.position = spot;
             ZNetView view = aoe.GetComponent<ZNetView>();
@@ -540,7 +540,7 @@ namespace SeaShardArsenal
 
         private static float ShieldBlock => Above(NordShieldBlock);
 
-        private static float ShieldParry => AboveFine(1.5f);
+        private static float ShieldParry => AboveFine(NordShieldParry);
 
         private static float ShieldDeflection => Above(NordShieldDeflection);
 
@@ -560,9 +560,9 @@ namespace SeaShardArsenal
 
             // As with the pools, the factor must be taken before the radius is set to 3. A 6 m
             // source gives 3 / 6 = 0.5, and the guard stops a zero radius from dividing by zero.
-            float factor = 3f / Mathf.Max(aoe.m_radius, 0.1f);
-            aoe.m_radius = 3f;
-            aoe.m_damage = new HitData.DamageTypes { m_poison = 30f };
+            float factor = ParryRadius / Mathf.Max(aoe.m_radius, 0.1f);
+            aoe.m_radius = ParryRadius;
+            aoe.m_damage = new HitData.DamageTypes { m_poison = ParryPoison };
             aoe.m_attackForce = ParryPush;
             aoe.m_ttl = ParryWaveLife;
             aoe.m_hitInterval = 0f;
@@ -580,13 +580,13 @@ namespace SeaShardArsenal
             string splash = AddParrySplash(scene, aoe.gameObject);
             // Ring sizes are 3 × 2.2 = 6.6 and 3 × 1.7 = 5.1. Only the first ring's success is
             // reported in the log.
-            bool rings = AddWaterRing(scene, aoe.transform, 0.6f, 3f * 2.2f, 0.7f, 0.45f, 0f) != null;
-            AddWaterRing(scene, aoe.transform, 0.5f, 3f * 1.7f, 0.6f, 0.3f, 0.15f);
+            bool rings = AddWaterRing(scene, aoe.transform, 0.6f, ParryRadius * 2.2f, 0.7f, 0.45f, 0f) != null;
+            AddWaterRing(scene, aoe.transform, 0.5f, ParryRadius * 1.7f, 0.6f, 0.3f, 0.15f);
             splash += rings ? " + rings" : "";
             _parryWave = aoe.gameObject;
             Logger.LogInfo(
-                $"Created {ParryWaveName}: radius {3f} m, push {ParryPush}, poison {30f}, slow {-0.5f:P0} for " +
-                $"{2f} s, cooldown {5f} s, splash: {splash}");
+                $"Created {ParryWaveName}: radius {ParryRadius} m, push {ParryPush}, poison {ParryPoison}, slow {-0.5f:P0} for " +
+                $"{ParrySlowLifetime} s, cooldown {ParryCooldown} s, splash: {splash}");
         }
 
         private string AddParrySplash(ZNetScene scene, GameObject wave)
@@ -639,7 +639,7 @@ namespace SeaShardArsenal
             shared.m_movementModifier = ShieldMove;
 
             // The parry slow is a −50% slow lasting 2 s.
-            _parrySlow = _parrySlow != null ? _parrySlow : MakeSlow(db, ParrySlowName, -0.5f, 2f);
+            _parrySlow = _parrySlow != null ? _parrySlow : MakeSlow(db, ParrySlowName, -0.5f, ParrySlowLifetime);
             if (_parryEffect == null)
             {
                 _parryEffect = ScriptableObject.CreateInstance<ParryWaveEffect>();
@@ -676,7 +676,7 @@ namespace SeaShardArsenal
         internal bool ReleaseParryWave(Character player)
         {
             // The local player only, with a 5 s cooldown measured in Time.time.
-            if (_parryWave == null || player == null || player != Player.m_localPlayer || Time.time - _lastParryWave < 5f)
+            if (_parryWave == null || player == null || player != Player.m_localPlayer || Time.time - _lastParryWave < ParryCooldown)
             {
                 return false;
             }
@@ -712,7 +712,7 @@ namespace SeaShardArsenal
             }
             StripLights(splash);
             TintSea(scene, splash);
-            ScaleEffect(splash, 0.6f);
+            ScaleEffect(splash, BlockSplashScale);
             _blockSplash = splash;
         }
 
@@ -721,8 +721,8 @@ namespace SeaShardArsenal
         {
             // The attacker must not be null. Dead, non-hostile or more than 5 m away attackers are
             // ignored, and at most one splash lands per second.
-            if (Time.time - _lastBlockSplash < 1f || attacker.IsDead() || !BaseAI.IsEnemy(player, attacker) ||
-                Vector3.Distance(player.transform.position, attacker.transform.position) > 5f)
+            if (Time.time - _lastBlockSplash < BlockSplashCooldown || attacker.IsDead() || !BaseAI.IsEnemy(player, attacker) ||
+                Vector3.Distance(player.transform.position, attacker.transform.position) > BlockSplashReach)
             {
                 return;
             }
@@ -734,7 +734,7 @@ namespace SeaShardArsenal
             dir.y = 0f;
             HitData hit = new HitData
             {
-                m_damage = new HitData.DamageTypes { m_poison = 30f },
+                m_damage = new HitData.DamageTypes { m_poison = ParryPoison },
                 m_point = attacker.GetCenterPoint(),
                 m_dir = dir.normalized,
                 m_pushForce = ParryPush,

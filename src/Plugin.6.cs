@@ -25,7 +25,7 @@ namespace SeaShardArsenal
             // The caller's list is reused as a buffer, so it is emptied first; otherwise
             // characters gathered for an earlier wave would be hit again.
             targets.Clear();
-            Character.GetCharactersInRange(centre, 5f, targets);
+            Character.GetCharactersInRange(centre, SphereWaveRadius, targets);
             foreach (Character target in targets)
             {
                 if (target == null || target == bearer || target.IsDead() || !BaseAI.IsEnemy(bearer, target)) continue;
@@ -188,7 +188,7 @@ namespace SeaShardArsenal
 
             _spherePatched = true;
             Logger.LogInfo($"{SphereName}: Blood Magic, Northern Vengeance cast/costs, {SphereLifetime}s, " +
-                           "5 hits within 4s release r5m water wave, " +
+                           $"{SphereMaxCharges} hits within {SphereChargeDecay}s release r{SphereWaveRadius}m water wave, " +
                            $"{SphereWaveDamage} damage (lightning/frost/poison 50/25/25)");
         }
 
@@ -239,7 +239,7 @@ namespace SeaShardArsenal
                 // Particle size, speed and shape radius are scaled by 5/3, about 1.67; for
                 // example, a 3 m shape radius becomes 5 m, matching the 5 m reach used in
                 // ReleaseTideWave.
-                ScaleEffect(_sphereWave, 5f / 3f);
+                ScaleEffect(_sphereWave, SphereWaveRadius / ParryRadius);
             }
         }
 
@@ -605,12 +605,12 @@ namespace SeaShardArsenal
 
         private string AddSpinRing(ZNetScene scene, GameObject burst, float radius)
         {
-            Transform rock = FindChild(Find(scene, "fx_float_hitwater"), "ring");
-            if (rock == null)
+            Transform source = FindChild(Find(scene, RingSource), "ring");
+            if (source == null)
             {
                 return "no ring";
             }
-            GameObject spinring = CopyChild(rock.gameObject, burst.transform);
+            GameObject spinring = CopyChild(source.gameObject, burst.transform);
             spinring.name = "foam_ring";
             StripRuntime(spinring);
             foreach (ParticleSystem particles in spinring.GetComponentsInChildren<ParticleSystem>(true))

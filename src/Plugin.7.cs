@@ -50,7 +50,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     }
 
     // copy of the game's slime slow at a fixed speed, no effects
-    private SE_Stats MakeSlow(ObjectDB db, string name, float speed, float lifetime = 1.5f)
+    private SE_Stats MakeSlow(ObjectDB db, string name, float speed, float lifetime = SlowLifetime)
     {
         if (db.GetStatusEffect(SlowSource.GetStableHashCode()) is not SE_Stats source)
         {
@@ -79,7 +79,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (_whirlpool == null || secondary.m_spawnOnTrigger == null) return;
         secondary.m_spawnOnTrigger = _whirlpool;
         secondary.m_attackStamina = SpinStamina;
-        secondary.m_attackEitr = 30f;
+        secondary.m_attackEitr = SpinEitr;
     }
 
     // aura wears puddle, whirlpool or shoal name, retinted water
@@ -100,7 +100,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // whirlpool anchors on the crosshair ground instead of the climbed mound
         var player = owner as Player;
         var surface = GroundRing.Surface(player != null
-            ? AimPoint(player, 25f) : aoe.transform.position, out _);
+            ? AimPoint(player, WhirlRange) : aoe.transform.position, out _);
         // Both the transform and the ZDO are moved, so the aoe's network position matches the
         // crosshair point rather than the spawn point.
         aoe.transform.position = surface;
@@ -174,10 +174,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         var ring = _whirlpool != null && _whirlpool.GetComponent<Aoe>() is { } whirl
             ? whirl.m_radius : 6.75f;
         _spinBurst = WaterColumn(scene, "SeaPoisonStaff_spinburst", 2.5f, ring);
-        var sound = AddSound(scene, _spinBurst, "sfx_watercastImpact_RtD_new");
-        _ebb = WaterColumn(scene, "SeaShard_ebb", ParryWaveLife, 3f);
+        var sound = AddSound(scene, _spinBurst, WhirlCloseSound);
+        _ebb = WaterColumn(scene, "SeaShard_ebb", ParryWaveLife, EbbRadius);
         Logger.LogInfo($"Created {_spinBurst.name} (whirlpool closing, x2.5, ring {ring:0.##} m, sound {sound})"
-            + $" and {_ebb.name} (ebb at the caster, x1.2, ring {3f} m) from {BlockSplashName}");
+            + $" and {_ebb.name} (ebb at the caster, x1.2, ring {EbbRadius} m) from {BlockSplashName}");
     }
 
     // flare with bubbles dropped, one shot, self removing; ring turns surge outward, 0.7x alpha
@@ -187,7 +187,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         column.name = name;
         // The column's own scale is divided by the source flare's 0.6: scale 2.5 gives a factor of
         // about 4.17, and 1.2 gives 2.
-        ScaleEffect(column, scale / 0.6f);  // source flare 0.6x, the column adds its own scale
+        ScaleEffect(column, scale / BlockSplashScale);  // source flare 0.6x, the column adds its own scale
         var bubbles = FindChild(column, "WaterBubbles");
         // DestroyImmediate, because the template is edited in place. A deferred Destroy would
         // leave these parts to be found by the loops below.
@@ -261,7 +261,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             UnityEngine.Object.Instantiate(_ebb, surface + Vector3.up * 0.3f, Quaternion.identity);
         }
         _spinTargets.Clear();
-        Character.GetCharactersInRange(centre, 3f, _spinTargets);
+        Character.GetCharactersInRange(centre, EbbRadius, _spinTargets);
         foreach (var character in _spinTargets)
         {
             if (character == null || character == owner || character.IsDead() || character.IsBoss()
@@ -321,7 +321,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             {
                 // For example, distance 4 gives travel 1.5 (the cap), distance 2 gives 1, and
                 // distance 1.1 gives 0.1, which is skipped.
-                var travel = Mathf.Min(1.5f, distance - 1f);  // stop one metre out
+                var travel = Mathf.Min(PullStep, distance - PullHold);  // stop one metre out
                 // too short a travel is skipped
                 if (travel < 0.2f) continue;
                 var body = character.GetComponent<Rigidbody>();
@@ -344,7 +344,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         AddSounds(scene, secondary.m_triggerEffect, _spinImpactSounds.Value);
         // stock swing trail on the staff
         var trail = _spinTrail.Value ? AddSpinTrail(scene, staff) : "off";
-        return $"aura {(secondary.m_spawnOnTrigger != null ? secondary.m_spawnOnTrigger.name : "none")} at the crosshair (up to {25f} m), "
+        return $"aura {(secondary.m_spawnOnTrigger != null ? secondary.m_spawnOnTrigger.name : "none")} at the crosshair (up to {WhirlRange} m), "
             + $"cost {secondary.m_attackEitr} eitr / {secondary.m_attackStamina} stamina, start: {Names(secondary.m_startEffect.m_effectPrefabs)}, "
             + $"impact: {Names(secondary.m_triggerEffect.m_effectPrefabs)}, trail: {trail}";
     }
@@ -422,10 +422,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         var glow = FallbackGlow;
         // The colour fades from glow to fully transparent along the trail. Alpha is clamped so a
         // high Brightness cannot exceed 1.
-        TrailColours(meleeTrail) = new[] { glow with { a = Mathf.Clamp01(0.35f * Brightness) }, glow with { a = 0f } };
-        TrailLife(meleeTrail) = 0.35f;
+        TrailColours(meleeTrail) = new[] { glow with { a = Mathf.Clamp01(TrailAlpha * Brightness) }, glow with { a = 0f } };
+        TrailLife(meleeTrail) = TrailLifetime;
         meleeTrail.Emit = false;
-        return $"{TrailSource} trail, {0.35f:0.00} s";
+        return $"{TrailSource} trail, {TrailLifetime:0.00} s";
     }
 
     private MeleeWeaponTrail SourceTrail(ZNetScene scene)

@@ -119,11 +119,11 @@ namespace SeaShardArsenal
         private static readonly string[] DescribedRelics =
             new string[]
             {
-                "SeaShardStaff_RtD",
-                "SeaScaleShield_RtD",
-                "SeaShardSpear_RtD",
-                "SeaFareCape_RtD",
-                "OceanBelt_RtD",
+                StaffName,
+                ShieldName,
+                HarpoonName,
+                CapeName,
+                BeltName,
             };
 
         private static readonly Color SeaTeal = new Color(0.11f, 0.73f, 0.69f);
@@ -157,12 +157,12 @@ namespace SeaShardArsenal
 
         private static readonly HashSet<string> Relics = new HashSet<string>
         {
-            "SeaShardStaff_RtD",
-            "SeaShardWand_RtD",
-            "SeaShardSpear_RtD",
-            "SeaScaleShield_RtD",
-            "SeaFareCape_RtD",
-            "OceanBelt_RtD",
+            StaffName,
+            SphereName,
+            HarpoonName,
+            ShieldName,
+            CapeName,
+            BeltName,
         };
 
         /// <summary>
@@ -450,12 +450,12 @@ namespace SeaShardArsenal
 
             // Capped at 5, so any surplus is lost. For example, 4 stacks plus 3 gives 5: it bursts
             // and resets to 0.
-            _stacks = Mathf.Min(5, _stacks + count);
+            _stacks = Mathf.Min(Plugin.DepthsStacks, _stacks + count);
 
-            if (_stacks >= 5)
+            if (_stacks >= Plugin.DepthsStacks)
             {
                 _stacks = 0;
-                _immuneUntil = Time.time + 3f;
+                _immuneUntil = Time.time + Plugin.DepthsImmunity;
 
                 // The caster is found again by ZDOID. It may be null if the caster is not loaded,
                 // and Geyser is still called.
@@ -469,7 +469,7 @@ namespace SeaShardArsenal
             // At most 4 stacks stay after a burst check, so the slow runs from 0 to -0.24. Bosses
             // are never slowed here.
             m_speedModifier = m_character.IsBoss()
-                ? 0f : -0.06f * _stacks;
+                ? 0f : Plugin.DepthsSlowPerStack * _stacks;
 
             bool heavy = _stacks >= 3;
 
@@ -540,7 +540,7 @@ namespace SeaShardArsenal
         {
             return m_character != null
                 ? m_character.GetSEMan()
-                    .GetStatusEffect("SeaShardDepths".GetStableHashCode()) as SE_SeaDepths
+                    .GetStatusEffect(Plugin.DepthsName.GetStableHashCode()) as SE_SeaDepths
                 : null;
         }
 
@@ -557,7 +557,7 @@ namespace SeaShardArsenal
             if (depths == null)
             {
                 depths = m_character.GetSEMan().AddStatusEffect(
-                        "SeaShardDepths".GetStableHashCode())
+                        Plugin.DepthsName.GetStableHashCode())
                     as SE_SeaDepths;
 
                 // A new depths effect already counted one stack in its Setup, so only the rest are

@@ -98,7 +98,7 @@ namespace SeaShardArsenal
         // A GroundRing at the whirlpool's edge, drawn with the water splash ring's material.
         private string AddEdgeRing(ZNetScene scene, Aoe aoe)
         {
-            Transform source = FindChild(Find(scene, "fx_float_hitwater"), "ring");
+            Transform source = FindChild(Find(scene, RingSource), "ring");
             ParticleSystemRenderer look = source != null ? source.GetComponent<ParticleSystemRenderer>() : null;
             if (look == null || look.sharedMaterial == null)
             {

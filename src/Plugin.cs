@@ -23,8 +23,8 @@ namespace SeaShardArsenal {
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public sealed partial class Plugin : BaseUnityPlugin {
         /// <summary>
-        /// Baseline values below pass through Above or AboveFine, which raise them by 15%; the 1.15
-        /// factor is written as a decimal literal inside those two helpers.
+        /// Baseline values below pass through Above or AboveFine, which raise them by 15%; those two
+        /// helpers use the same factor as the decimal NordMarginExact.
         /// </summary>
         private const float NordMargin = 1.15f;
         private const float NordSpearDamage = 170f;
@@ -292,7 +292,7 @@ namespace SeaShardArsenal {
         /// 132 → 151.8 → 152.
         /// </summary>
         private static float Above(float nord) {
-            return (float)Math.Round((decimal)nord * 1.15m, 0, MidpointRounding.AwayFromZero);
+            return (float)Math.Round((decimal)nord * NordMarginExact, 0, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace SeaShardArsenal {
         /// could land just below the midpoint and round down.
         /// </summary>
         private static float AboveFine(float nord) {
-            return (float)Math.Round((decimal)nord * 1.15m, 2, MidpointRounding.AwayFromZero);
+            return (float)Math.Round((decimal)nord * NordMarginExact, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>

@@ -241,7 +241,7 @@ namespace SeaShardArsenal
         {
             if ((UnityEngine.Object)m_character == (UnityEngine.Object)null
                 || (UnityEngine.Object)attacker == (UnityEngine.Object)null
-                || !m_character.IsOwner() || hit.GetTotalDamage() < 0f)
+                || !m_character.IsOwner() || hit.GetTotalDamage() < Plugin.SphereMinDamage)
             {
                 return;
             }
@@ -253,7 +253,7 @@ namespace SeaShardArsenal
 
             // The fifth hit releases the wave and starts a new count. _targets is reused and only
             // made fresh in Setup.
-            if (_charges >= 5)
+            if (_charges >= Plugin.SphereMaxCharges)
             {
                 _charges = 0;
                 Plugin.ReleaseTideWave(m_character, _targets);
@@ -272,7 +272,7 @@ namespace SeaShardArsenal
             }
 
             // Four quiet seconds: the air forgets the unfinished bubble.
-            if ((_idle += dt) >= 4f)
+            if ((_idle += dt) >= Plugin.SphereChargeDecay)
             {
                 _charges = 0;
                 ShowCharges();
