@@ -76,7 +76,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 0f,
                 Field(
                     "Particles per second on the shot, trail and whirlpool; per burst on the launch and impact. 0 = as in the original part.",
-                    new AcceptableValueRange<float>(0f, StrikeStaffDamage)));
+                    new AcceptableValueRange<float>(0f, 300f)));
             _editLife = Config.Bind(
                 LabSection,
                 "Life",

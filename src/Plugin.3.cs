@@ -133,7 +133,7 @@ namespace SeaShardArsenal
                     else
                     {
                         shape.shapeType = ParticleSystemShapeType.Sphere;
-                        shape.radius = HaloWhiten;
+                        shape.radius = 0.2f;
                     }
                     break;
                 }
@@ -161,7 +161,7 @@ namespace SeaShardArsenal
                     // CircleEdge lies in the XY plane; turning 90° on X lays the ring flat on the
                     // ground.
                     shape.rotation = new Vector3(90f, 0f, 0f);
-                    shape.radius = turn == SpiralDirection.Still ? PuddleSpreadMin : radius;
+                    shape.radius = turn == SpiralDirection.Still ? 0.8f : radius;
                     // Thickness 1 spreads Still over the whole disc. 0.15 starts Inward particles
                     // on a thin rim so they travel toward the centre. 0.5 starts Outward particles
                     // in the outer half.

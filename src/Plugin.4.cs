@@ -387,7 +387,7 @@ namespace SeaShardArsenal
             if (Instance?._arrive != null)
             {
                 UnityEngine.Object.Instantiate(Instance._arrive,
-                    at + Vector3.up * HarpoonDropChance, Quaternion.identity);
+                    at + Vector3.up * 0.05f, Quaternion.identity);
             }
             // The splash plays at every Neck, but the sound only once per call.
             if (firstOfCall && Instance?._arriveSound != null)
@@ -546,7 +546,7 @@ namespace SeaShardArsenal
                 main.startDelay = 0f;
                 main.startLifetime = isRing
                     ? new ParticleSystem.MinMaxCurve(0.4f, 0.65f)
-                    : new ParticleSystem.MinMaxCurve(ShoalAlpha, HeadFlareAlpha);
+                    : new ParticleSystem.MinMaxCurve(0.25f, 0.45f);
                 main.maxParticles = 8;
                 ParticleSystem.EmissionModule emission = ps.emission;
                 emission.rateOverTime = 0f;
@@ -700,7 +700,7 @@ namespace SeaShardArsenal
             // range is capped at 3 m.
             Light light = AddLight(clone.transform, "glow", Vector3.zero,
                 Color.Lerp(source.color, FallbackGlow, 0.65f),
-                Mathf.Min(source.intensity, ParryWaveLife),
+                Mathf.Min(source.intensity, 1.2f),
                 Mathf.Min(source.range, 3f), source);
             return string.Format("{0} (rgb {1:0.00},{2:0.00},{3:0.00}, intensity {4:0.0}, range {5:0.0})",
                 _glow.Value, light.color.r, light.color.g, light.color.b, light.intensity, light.range);

@@ -222,7 +222,7 @@ namespace SeaShardArsenal
                 ScaleEffect(copy, 0.12f);
                 foreach (ParticleSystem ps in copy.GetComponentsInChildren<ParticleSystem>(true))
                 {
-                    TintSea(ps, HeadSparkColour, HaloWhiten);
+                    TintSea(ps, HeadSparkColour, 0.2f);
                     ParticleSystem.MainModule main = ps.main;
                     main.loop = true;
                     main.startLifetime = new ParticleSystem.MinMaxCurve(0.8f, 1.4f);

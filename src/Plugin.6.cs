@@ -663,7 +663,7 @@ namespace SeaShardArsenal
                 foreach (ParticleSystem particles in curtain.GetComponentsInChildren<ParticleSystem>(true))
                 {
                     Curtain(particles, HeadSparkColour, 1.4f * Fx, 40f * Fx,
-                        Mathf.RoundToInt(NordShieldDeflection * Fx),
+                        Mathf.RoundToInt(50f * Fx),
                         new Vector2(0.6f, 0.9f), new Vector2(0.35f, 0.55f), 0.5f, 0f);
                 }
 
@@ -671,7 +671,7 @@ namespace SeaShardArsenal
                 if (donor != null)
                 {
                     Curtain(MakeParticles(barrier.transform, "glints", donor), CrystalColour,
-                        0.7f * Fx, 10f * Fx, Mathf.RoundToInt(HarpoonPokeStamina * Fx),
+                        0.7f * Fx, 10f * Fx, Mathf.RoundToInt(16f * Fx),
                         new Vector2(0.5f, 0.8f), new Vector2(0.08f, 0.16f), 0.6f, 0f);
                 }
 

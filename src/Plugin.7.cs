@@ -175,7 +175,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             ? whirl.m_radius : 6.75f;
         _spinBurst = WaterColumn(scene, "SeaPoisonStaff_spinburst", 2.5f, ring);
         var sound = AddSound(scene, _spinBurst, WhirlCloseSound);
-        _ebb = WaterColumn(scene, "SeaShard_ebb", ParryWaveLife, EbbRadius);
+        _ebb = WaterColumn(scene, "SeaShard_ebb", 1.2f, EbbRadius);
         Logger.LogInfo($"Created {_spinBurst.name} (whirlpool closing, x2.5, ring {ring:0.##} m, sound {sound})"
             + $" and {_ebb.name} (ebb at the caster, x1.2, ring {EbbRadius} m) from {BlockSplashName}");
     }
@@ -204,7 +204,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var flare = particles.name == "WaterExplosionSmall";
             var droplets = particles.name == "WaterDroplets";
             particles.transform.localRotation = Quaternion.identity;
-            ScaleAlpha(particles, ArriveScale * Fx);
+            ScaleAlpha(particles, 0.7f * Fx);
             var main = particles.main;
             main.loop = false;
             main.startDelay = 0f;
@@ -223,7 +223,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var velocity = particles.velocityOverLifetime;
             velocity.enabled = true;
             velocity.space = ParticleSystemSimulationSpace.World;
-            velocity.radial = flare ? ParryWaveLife : outward;
+            velocity.radial = flare ? 1.2f : outward;
             velocity.x = 0f;
             velocity.y = flare ? 0f : droplets ? 2f : 1.1f;
             velocity.z = 0f;
