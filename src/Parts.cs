@@ -81,7 +81,7 @@ namespace SeaShardArsenal
 
             // Above the surface on one frame and not above it on the next, or the other way
             // round: the bolt crossed between the two.
-            if (m_effect != (Object)null && (_height > 0f) != (height > 0f))
+            if (m_effect != null && (_height > 0f) != (height > 0f))
             {
                 // The crossing lies where the height above the water passes zero. The sides
                 // differ, so the heights never subtract to zero.
@@ -126,7 +126,7 @@ namespace SeaShardArsenal
             Plugin plugin = Plugin.Instance;
 
             // A lost owner or plug-in ends the current without its swirl.
-            if (m_owner == (Object)null || plugin == (Object)null)
+            if (m_owner == null || plugin == null)
             {
                 Object.Destroy(this);
 

@@ -294,11 +294,11 @@ namespace SeaShardArsenal
                 ? staff.m_itemData.m_shared.m_attack.m_projectileVel : PreviewFallbackSpeed;
             var copy = Instantiate(_shotVisual.gameObject, origin, facing);
             copy.name = "SeaShard_lab_preview";
-            var go = copy.AddComponent<LabFlight>();
-            go.m_velocity = (target - origin).normalized * velocity;
-            go.m_time = Vector3.Distance(origin, target) / velocity;
-            go.m_target = target;
-            go.m_hit = _hitVisual;
+            var flight = copy.AddComponent<LabFlight>();
+            flight.m_velocity = (target - origin).normalized * velocity;
+            flight.m_time = Vector3.Distance(origin, target) / velocity;
+            flight.m_target = target;
+            flight.m_hit = _hitVisual;
         }
 
         private void PreviewWhirlpool(Player player)
@@ -308,8 +308,7 @@ namespace SeaShardArsenal
             // the vortex's offset from the ground point and lives for the Aoe's ttl.
             var ring = _whirlpool != null ? _whirlpool.transform.Find("vortex") : null;
             if (aoe == null || ring == null) return;
-            bool ignored;
-            var point = GroundRing.Surface(AimPoint(player, WhirlRange), out ignored);
+            var point = GroundRing.Surface(AimPoint(player, WhirlRange), out _);
             var copy = Instantiate(ring.gameObject, point + ring.localPosition, Quaternion.identity);
             copy.name = "SeaShard_lab_preview";
             copy.AddComponent<LabFlight>().m_time = aoe.m_ttl;
@@ -360,14 +359,14 @@ namespace SeaShardArsenal
             int count = 0;
             foreach (var renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
-                var renderers = renderer.sharedMaterials;
-                for (int i = 0; i < renderers.Length; i++)
-                    if (renderers[i] != null && renderers[i].name.StartsWith(prefix))
+                var materials = renderer.sharedMaterials;
+                for (int i = 0; i < materials.Length; i++)
+                    if (materials[i] != null && materials[i].name.StartsWith(prefix))
                     {
-                        renderers[i] = own;
+                        materials[i] = own;
                         count++;
                     }
-                renderer.sharedMaterials = renderers;
+                renderer.sharedMaterials = materials;
             }
             return count;
         }

@@ -304,10 +304,10 @@ namespace SeaShardArsenal
             // ToList copies the matches first so nothing is destroyed mid-enumeration.
             // DestroyImmediate removes them at once, because the copy serves as a template right
             // away rather than at frame end.
-            foreach (Component audio in arrive.GetComponentsInChildren<Component>(true)
+            foreach (Component component in arrive.GetComponentsInChildren<Component>(true)
                 .Where(c => c is CamShaker || c is ZSFX || c is AudioSource).ToList())
             {
-                UnityEngine.Object.DestroyImmediate(audio);
+                UnityEngine.Object.DestroyImmediate(component);
             }
             RemoveParts(arrive, new[] { "WaterDroplets" });
             StripLights(arrive);
@@ -362,7 +362,7 @@ namespace SeaShardArsenal
             emission.rateOverTime = 0f;
             // One particle in one burst at t=0 with no rate emission, so each play draws exactly
             // one ring.
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)1) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 1) });
             ParticleSystem.SizeOverLifetimeModule size = ps.sizeOverLifetime;
             size.enabled = true;
             float max = Mathf.Max(from, to);

@@ -529,7 +529,7 @@ namespace SeaShardArsenal
             // Angle and distance are both uniform, so spots cluster towards the inner edge of the
             // ring.
             float distance = UnityEngine.Random.Range(PuddleSpreadMin, PuddleSpreadMax);
-            Vector3 spot = GroundRing.Surface(aoe.transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, out bool overWater);
+            Vector3 spot = GroundRing.Surface(aoe.transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance, out _);
             aoe.transform.position = spot;
             ZNetView view = aoe.GetComponent<ZNetView>();
             ZDO zdo = view == null ? null : view.GetZDO();
@@ -682,7 +682,7 @@ namespace SeaShardArsenal
             }
 
             _lastParryWave = Time.time;
-            Vector3 spot = GroundRing.Surface(player.transform.position, out bool overWater);
+            Vector3 spot = GroundRing.Surface(player.transform.position, out _);
             // The wave is placed on the ground below the player; a clone without an Aoe is left
             // unset.
             Object.Instantiate(_parryWave, spot, Quaternion.identity).GetComponent<Aoe>()?.Setup(player, Vector3.zero, 0f, null, null, null);

@@ -192,10 +192,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         // DestroyImmediate, because the template is edited in place. A deferred Destroy would
         // leave these parts to be found by the loops below.
         if (bubbles != null) UnityEngine.Object.DestroyImmediate(bubbles.gameObject);
-        foreach (var source in column.GetComponentsInChildren<ZSFX>(true))
-            UnityEngine.Object.DestroyImmediate(source);
-        foreach (var sfx in column.GetComponentsInChildren<AudioSource>(true))
+        foreach (var sfx in column.GetComponentsInChildren<ZSFX>(true))
             UnityEngine.Object.DestroyImmediate(sfx);
+        foreach (var audio in column.GetComponentsInChildren<AudioSource>(true))
+            UnityEngine.Object.DestroyImmediate(audio);
         // Radial speed scales with the ring against the source's 6.5 at 6.75 m. The fallback ring
         // of 6.75 gives 6.5, and a 3 m ring gives about 2.89.
         var outward = 6.5f * ring / 6.75f;  // source ring, surge ebb spreads out
@@ -435,7 +435,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             : attackPrefab.GetComponentsInChildren<MeleeWeaponTrail>(true).FirstOrDefault();
     }
 
-    // lab sounds straight onto an effect list, semicolon separated names
+    // lab sounds straight onto an effect list, comma separated names
     private void AddSounds(ZNetScene scene, EffectList list, string names)
     {
         // Effect prefabs are a fixed array, so they are copied to a list, extended and written

@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace SeaShardArsenal
 {
@@ -240,8 +239,8 @@ namespace SeaShardArsenal
             {
                 Character attacker = hit?.GetAttacker();
 
-                if ((Object)attacker != (Object)null
-                    && (Object)attacker.GetComponent<NeckBond>() != (Object)null
+                if (attacker != null
+                    && attacker.GetComponent<NeckBond>() != null
                     && PassiveTree.MinionLife.IsActive(attacker))
                 {
                     // Scales every damage type in the hit by NeckPower.
@@ -277,8 +276,8 @@ namespace SeaShardArsenal
                 ItemDrop.ItemData blocker = Plugin.CurrentBlocker(player);
 
                 // A blocker with no drop prefab has no name to compare, so it is skipped.
-                if ((Object)(blocker != null ? blocker.m_dropPrefab : null)
-                    == (Object)null)
+                if ((blocker != null ? blocker.m_dropPrefab : null)
+                    == null)
                 {
                     return;
                 }
@@ -325,7 +324,7 @@ namespace SeaShardArsenal
             {
                 // Only attacks that spawn the whirlpool are touched. A weapon eitr of zero or less
                 // is skipped, so the division below never divides by zero.
-                if ((Object)__instance.m_spawnOnTrigger == (Object)null
+                if (__instance.m_spawnOnTrigger == null
                     || !__instance.m_spawnOnTrigger.name.StartsWith(WhirlpoolName)
                     || weapon == null || weapon.m_shared.m_attack.m_attackEitr <= 0f)
                 {
@@ -382,7 +381,7 @@ namespace SeaShardArsenal
             base.ResetTime();
 
             // Add reads m_character, so a reset before it is attached adds nothing.
-            if ((UnityEngine.Object)m_character != (UnityEngine.Object)null)
+            if (m_character != null)
             {
                 Add(1);
             }
@@ -405,7 +404,7 @@ namespace SeaShardArsenal
             base.SetAttacker(attacker);
 
             // A null attacker keeps the caster already stored.
-            if ((UnityEngine.Object)attacker != (UnityEngine.Object)null)
+            if (attacker != null)
             {
                 _caster = attacker.GetZDOID();
             }
@@ -459,7 +458,7 @@ namespace SeaShardArsenal
 
                 // The caster is found again by ZDOID. It may be null if the caster is not loaded,
                 // and Geyser is still called.
-                Character caster = ZNetScene.instance != (UnityEngine.Object)null
+                Character caster = ZNetScene.instance != null
                     ? ZNetScene.instance.FindInstance(_caster)?.GetComponent<Character>()
                     : null;
 

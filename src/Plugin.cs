@@ -167,12 +167,12 @@ namespace SeaShardArsenal {
         private ConfigEntry<GlowPreset> _glow;
         private ConfigEntry<bool> _headGlow;
 
-        private UnityEngine.GameObject _clone;
-        private UnityEngine.GameObject _castPuff;
-        private UnityEngine.GameObject _release;
-        private UnityEngine.GameObject _hitVisual;
+        private GameObject _clone;
+        private GameObject _castPuff;
+        private GameObject _release;
+        private GameObject _hitVisual;
         private GameObject _holder;
-        private UnityEngine.Light _glowSource;
+        private Light _glowSource;
         private bool _staffPatched;
         private bool _resistLogged;
         private const Heightmap.Biome RelicLand = Heightmap.Biome.AshLands;

@@ -45,7 +45,7 @@ namespace SeaShardArsenal
             {
                 ground = hit.point.y;
             }
-            else if (ZoneSystem.instance != (Object)null)
+            else if (ZoneSystem.instance != null)
             {
                 ground = ZoneSystem.instance.GetGroundHeight(position);
             }
@@ -61,7 +61,7 @@ namespace SeaShardArsenal
         {
             // Without a material the ring disables itself and never draws. Update also skips it,
             // because _line stays null.
-            if (m_material == (Object)null)
+            if (m_material == null)
             {
                 enabled = false;
 
@@ -101,7 +101,7 @@ namespace SeaShardArsenal
             // 72 points 5° apart, with the loop closing the last gap.
             for (int index = 0; index < Segments; index++)
             {
-                float angle = (float)index * Mathf.PI * 2f / Segments;
+                float angle = index * Mathf.PI * 2f / Segments;
 
                 _line.SetPosition(index, new Vector3(
                     Mathf.Cos(angle) * m_radius,
@@ -114,7 +114,7 @@ namespace SeaShardArsenal
 
         private void Update()
         {
-            if (_line == (Object)null)
+            if (_line == null)
             {
                 return;
             }
@@ -173,7 +173,7 @@ namespace SeaShardArsenal
 
             _done = true;
 
-            if (m_hit != (Object)null)
+            if (m_hit != null)
             {
                 // It snaps to the target only when there is a hit effect to spawn there.
                 transform.position = m_target;
@@ -239,8 +239,8 @@ namespace SeaShardArsenal
 
         public override void OnDamaged(HitData hit, Character attacker)
         {
-            if ((UnityEngine.Object)m_character == (UnityEngine.Object)null
-                || (UnityEngine.Object)attacker == (UnityEngine.Object)null
+            if (m_character == null
+                || attacker == null
                 || !m_character.IsOwner() || hit.GetTotalDamage() < Plugin.SphereMinDamage)
             {
                 return;
@@ -289,7 +289,7 @@ namespace SeaShardArsenal
             foreach (GameObject instance in m_startEffectInstances)
             {
                 // Owner's ZDO, everywhere: the visual reads it identically.
-                ZNetView view = instance != (Object)null
+                ZNetView view = instance != null
                     ? instance.GetComponent<ZNetView>() : null;
 
                 // Only the ZDO's owner writes. Other clients read the count through
@@ -390,14 +390,14 @@ namespace SeaShardArsenal
 
             // The start intensity is kept from Awake, so every re-enable fades from the prefab's
             // full value.
-            _start = _light != (Object)null ? _light.intensity : 0f;
+            _start = _light != null ? _light.intensity : 0f;
         }
 
         private void OnEnable()
         {
             _time = 0f;
 
-            if (_light != (Object)null)
+            if (_light != null)
             {
                 _light.enabled = true;
                 _light.intensity = _start;
@@ -406,7 +406,7 @@ namespace SeaShardArsenal
 
         private void Update()
         {
-            if (_light == (Object)null || !_light.enabled)
+            if (_light == null || !_light.enabled)
             {
                 return;
             }
@@ -519,7 +519,7 @@ namespace SeaShardArsenal
 
         private void OnDestroy()
         {
-            if (_instance != (Object)null)
+            if (_instance != null)
             {
                 Object.Destroy(_instance);
             }
