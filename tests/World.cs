@@ -48,7 +48,7 @@ namespace Tests
             ((HashSet<UnityEngine.GameObject>)typeof(UnityEngine.EngineLoop).GetField("s_objects", BindingFlags.Static | BindingFlags.NonPublic)
                 .GetValue(null)).Where(g => g && g.activeInHierarchy && g.name.StartsWith(prefix)).ToList();
 
-        // The plug-in's own private members, for the rules its jobs rest on.
+        // The plug-in's own private members, for the rules its features rest on.
         public static object Call(string method, params object[] args) =>
             typeof(Plugin).GetMethod(method, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(Plugin.Instance, args);
